@@ -15,6 +15,8 @@ using TMPro;
 
 namespace Summit_Supply_Shop
 {
+    using Player = Photon.Realtime.Player;
+
     internal static class WalletStore
     {
         private const int MaxLedger = 40;

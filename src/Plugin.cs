@@ -13,7 +13,7 @@ namespace Summit_Supply_Shop
     /// without it; only the phone entry point is lost.
     /// </summary>
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    [BepInDependency("telvedex.Crispberry_PiPhone", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(PhoneShopApp.PhoneGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInProcess("PEAK.exe")]
     public class Plugin : BaseUnityPlugin
     {

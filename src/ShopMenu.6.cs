@@ -9,6 +9,8 @@ using UnityEngine;
 using UnityEngine.UI;
 namespace Summit_Supply_Shop
 {
+    using Player = Photon.Realtime.Player;
+
     internal sealed partial class ShopMenu : MonoBehaviour
     {
         // ------------------------------------------------------------ contacts

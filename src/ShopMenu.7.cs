@@ -13,6 +13,8 @@ using UnityEngine.UI;
 
 namespace Summit_Supply_Shop
 {
+    using Player = Photon.Realtime.Player;
+
     internal sealed partial class ShopMenu : MonoBehaviour
     {
         private void BuildOptsPage()

@@ -8,6 +8,8 @@ using UnityEngine;
 
 namespace Summit_Supply_Shop
 {
+    using Player = Photon.Realtime.Player;
+
     internal sealed class ShopNet : MonoBehaviour, IOnEventCallback, IInRoomCallbacks, IMatchmakingCallbacks
     {
         public const byte EventCode = 182;

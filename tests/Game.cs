@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// One run of the example host, as a player starts it: its own game folder, a script of
+    /// commands on standard input, and everything it printed.
+    /// </summary>
+    internal sealed class Game : IDisposable
+    {
+        private static readonly string ExampleDll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
+            "..", "..", "..", "..", "example", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "Example.dll"));
+
+        private readonly Process _process;
+        private readonly List<string> _lines = new List<string>();
+
+        public string Dir { get; }
+
+        private Game(string dir, string args, string[] script)
+        {
+            Dir = dir;
+            var info = new ProcessStartInfo("dotnet", "\"" + ExampleDll + "\" --game \"" + dir + "\" " + args)
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            _process = Process.Start(info);
+            _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
+            _process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            foreach (string line in script) _process.StandardInput.WriteLine(line);
+            _process.StandardInput.Close();
+        }
+
+        /// <summary>Starts the host on a fresh game folder (or the folder of an earlier run) with a script.</summary>
+        public static Game Start(string args, params string[] script)
+        {
+            return StartIn(NewDir(), args, script);
+        }
+
+        public static Game StartIn(string dir, string args, params string[] script)
+        {
+            return new Game(dir, args, script);
+        }
+
+        public static string NewDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "sss-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>Runs a script to its end on a fresh game and gives what it printed.</summary>
+        public static Game Play(params string[] script)
+        {
+            Game g = Start(string.Empty, script);
+            g.Finish();
+            return g;
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public Game Finish()
+        {
+            Assert.True(_process.WaitForExit(60000), "the host did not quit:\n" + Output);
+            _process.WaitForExit();
+            return this;
+        }
+
+        public string Output
+        {
+            get { lock (_lines) return string.Join("\n", _lines); }
+        }
+
+        /// <summary>The lines, logs left out, printed by the Nth run (1 = first) of a command.</summary>
+        public List<string> After(string command, int nth = 1)
+        {
+            List<string> lines;
+            lock (_lines) lines = new List<string>(_lines);
+            int start = -1;
+            for (int i = 0, seen = 0; i < lines.Count; i++)
+                if (lines[i] == "> " + command && ++seen == nth) { start = i + 1; break; }
+            Assert.True(start >= 0, "no \"" + command + "\" #" + nth + " in:\n" + string.Join("\n", lines));
+            return lines.Skip(start).TakeWhile(l => !l.StartsWith("> ")).Where(l => !IsLog(l)).ToList();
+        }
+
+        public List<string> Screen(int nth = 1)
+        {
+            return After("screen", nth);
+        }
+
+        private static bool IsLog(string line)
+        {
+            return line.StartsWith("[Info") || line.StartsWith("[Error") || line.StartsWith("[Warn") || line.StartsWith("[Debug") || line.StartsWith("[Message");
+        }
+
+        public string File(params string[] path)
+        {
+            return System.IO.File.ReadAllText(Path.Combine(new[] { Dir }.Concat(path).ToArray()));
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited) _process.Kill(true);
+            _process.Dispose();
+        }
+    }
+}
