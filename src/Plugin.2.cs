@@ -915,6 +915,9 @@ namespace Summit_Supply_Shop
             Skipped.Clear();
             _loaded = true;
             LoadFromPath(path);
+            // The store and the players' copies follow the listings just read.
+            if (Changed != null)
+                Changed();
             // False also when the file held no usable ITEM or SKIP lines. The lists are cleared
             // even in that case.
             return List.Count > 0 || Skipped.Count > 0;
