@@ -88,14 +88,16 @@ namespace Example
             return 0;
         }
 
-        /// <summary>Puts a plug-in's DLL into BepInEx/plugins, or takes it out, as a player installs mods.</summary>
+        /// <summary>
+        /// Puts a plug-in's DLL into BepInEx/plugins (over an older copy, keeping what the plug-in
+        /// keeps beside it, such as presets), or takes its folder out, as a player installs mods.
+        /// </summary>
         private static void Install(string name, bool installed)
         {
             string dir = Path.Combine(Paths.PluginPath, name);
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
-            if (!installed) return;
+            if (!installed) { if (Directory.Exists(dir)) Directory.Delete(dir, true); return; }
             Directory.CreateDirectory(dir);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, name + ".dll"), Path.Combine(dir, name + ".dll"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, name + ".dll"), Path.Combine(dir, name + ".dll"), true);
         }
 
         private static void Frame()
@@ -124,6 +126,7 @@ namespace Example
                 case "unpause": _world.PausePage.SetActive(false); break;
                 case "scene": SceneManager.LoadScene(rest.Length > 0 ? rest : "Level"); break;
                 case "inventory": foreach (string l in World.Inventory()) Console.WriteLine(l); break;
+                case "input": Console.WriteLine(World.InputState()); break;
                 case "phone": Phone(rest); break;
                 case "wait": return now + double.Parse(rest, CultureInfo.InvariantCulture);
                 case "quit": QuitRequested = true; break;
@@ -220,7 +223,7 @@ namespace Example
                 case "install": ok = PiPhoneApi.Install(AppId(arg)); break;
                 case "open": ok = PiPhoneApi.OpenApp(AppId(arg)); break;
                 case "shade": ok = PiPhoneApi.PressShade(arg); break;
-                case "back": ok = PiPhoneApi.Back(); break;
+                case "back": ok = PiPhoneApi.IsOpen; PiPhoneApi.Back(); break;
                 case "rotate": PiPhoneApi.SetLandscape(!PiPhoneApi.IsLandscape); break;
                 case "close": PiPhoneApi.Close(); break;
                 default: Console.WriteLine("Unknown phone command: " + p[0]); return;

@@ -208,6 +208,17 @@ namespace Example
             yield return "ground: " + (ground.Count == 0 ? "nothing" : string.Join(", ", ground));
         }
 
+        /// <summary>Whether the local character may act (its last CanDoInput), the GUI manager's window flags and the cursor.</summary>
+        public static string InputState()
+        {
+            Character c = Character.localCharacter;
+            GUIManager gm = GUIManager.instance;
+            return "can do input: " + (c != null && c.lastCanDoInput ? "yes" : "no")
+                + ", window blocking input: " + (gm != null && gm.windowBlockingInput ? "yes" : "no")
+                + ", showing cursor: " + (gm != null && gm.windowShowingCursor ? "yes" : "no")
+                + ", cursor: " + Cursor.lockState + (Cursor.visible ? " visible" : " hidden");
+        }
+
         private static string SlotName(ItemSlot slot)
         {
             return slot == null || slot.IsEmpty() ? "empty" : ItemName(slot.prefab);

@@ -310,7 +310,8 @@ namespace Summit_Supply_Shop
                     sb.Append(' ');
                     continue;
                 }
-                if (i > 0 && char.IsUpper(c) && !char.IsUpper(name[i - 1]) && name[i - 1] != ' ')
+                // The space test reads the output, so "_X" or "-X" gives one space, not two.
+                if (i > 0 && char.IsUpper(c) && !char.IsUpper(name[i - 1]) && sb[sb.Length - 1] != ' ')
                     sb.Append(' ');
                 sb.Append(c);
             }

@@ -139,6 +139,8 @@ namespace Summit_Supply_Shop
             Groups[group.Id] = group;
             GroupList.Add(group);
             ActiveGroupId = group.Id;
+            // As in SetActiveGroup: bindings to the old group's wallets are dropped.
+            ActorToWallet.Clear();
             ScheduleSave();
             RaiseChanged();
             return group;
@@ -649,7 +651,19 @@ namespace Summit_Supply_Shop
         {
             if (string.IsNullOrEmpty(value))
                 return string.Empty;
-            return value.Replace("\\n", "\n").Replace("\\p", "|").Replace("\\\\", "\\");
+            // One pass, left to right, so an escaped backslash before 'n' or 'p' stays a backslash.
+            var sb = new StringBuilder(value.Length);
+            for (int i = 0; i < value.Length; i++)
+            {
+                char c = value[i];
+                if (c == '\\' && i + 1 < value.Length)
+                {
+                    c = value[++i];
+                    c = c == 'n' ? '\n' : c == 'p' ? '|' : c;
+                }
+                sb.Append(c);
+            }
+            return sb.ToString();
         }
     }
 

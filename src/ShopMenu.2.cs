@@ -711,6 +711,7 @@ namespace Summit_Supply_Shop
             _selectedActor = 0;
             _heldCharacter = null;
             _hostUiStamp = -1;
+            _drawnCartRevision = -1;
             _storeCards.Clear();
             _contacts.Clear();
             // The line pools are reset instead of replaced because the widgets they point at are

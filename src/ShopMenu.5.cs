@@ -658,7 +658,8 @@ namespace Summit_Supply_Shop
         private void UpdateCartChrome()
         {
             int count = CartCount();
-            int bal = ShopNet.LocalBalance;
+            // No wallet counts as balance -1, so gaining or losing a wallet also redraws.
+            int bal = ShopNet.HasWallet ? ShopNet.LocalBalance : -1;
             // Redraws only when the cart revision or balance changes, since this runs on every
             // chrome refresh.
             if (_drawnCartRevision == _cartRevision && _drawnCartBalance == bal)

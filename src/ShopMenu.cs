@@ -230,7 +230,11 @@ namespace Summit_Supply_Shop
         public static void RefreshStatusIfOpen()
         {
             if (_instance != null && _instance._visible && _instance._statusLabel != null)
+            {
                 _instance._statusLabel.text = ShopNet.StatusText;
+                // Shown as RefreshChrome shows it, so a status set while the line is hidden appears.
+                _instance._statusLabel.gameObject.SetActive(!_instance._hosted && !string.IsNullOrEmpty(ShopNet.StatusText));
+            }
         }
 
         public static void RebuildStoreIfOpen()

@@ -40,8 +40,42 @@ namespace Tests
             _process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
+            if (script == null) return;
             foreach (string line in script) _process.StandardInput.WriteLine(line);
             _process.StandardInput.Close();
+        }
+
+        /// <summary>Starts the host with standard input left open: feed it with Send, end it with End.</summary>
+        public static Game StartLive(string args, string dir = null)
+        {
+            return new Game(dir ?? NewDir(), args, null);
+        }
+
+        public void Send(params string[] lines)
+        {
+            foreach (string line in lines) _process.StandardInput.WriteLine(line);
+            _process.StandardInput.Flush();
+        }
+
+        /// <summary>Sends the last lines and closes standard input, so the host quits after them.</summary>
+        public void End(params string[] lines)
+        {
+            Send(lines);
+            _process.StandardInput.Close();
+        }
+
+        /// <summary>Waits until the host has printed this text (count times).</summary>
+        public void WaitFor(string text, int count = 1)
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                string output = Output;
+                int seen = 0;
+                for (int at = output.IndexOf(text); at >= 0; at = output.IndexOf(text, at + 1)) seen++;
+                if (seen >= count) return;
+                System.Threading.Thread.Sleep(50);
+            }
+            Assert.Fail("no \"" + text + "\" (x" + count + ") in:\n" + Output);
         }
 
         /// <summary>Starts the host on a fresh game folder (or the folder of an earlier run) with a script.</summary>

@@ -58,11 +58,30 @@ public class Item : MonoBehaviourPun
         return LocalizedText.GetText(UIData != null ? UIData.itemName : null);
     }
 
-    /// <summary>The character picks the item up into its hands if they are empty; otherwise it stays put.</summary>
+    /// <summary>
+    /// The character picks the item up into its hands if they are empty, on every instance in the
+    /// room; otherwise it stays put.
+    /// </summary>
     public void Interact(Character interactor)
     {
         if (interactor == null || interactor.data == null || holderCharacter != null) return;
         if (interactor.data.currentItem != null) return;
+        if (photonView != null && interactor.photonView != null && PhotonNetwork.InRoom)
+            photonView.RPC("PickUpRPC", RpcTarget.All, interactor.photonView.ViewID);
+        else
+            PickUp(interactor);
+    }
+
+    [PunRPC]
+    public void PickUpRPC(int characterViewId)
+    {
+        PhotonView view = PhotonView.Find(characterViewId);
+        Character character = view != null ? view.GetComponent<Character>() : null;
+        if (character != null && character.data != null) PickUp(character);
+    }
+
+    private void PickUp(Character interactor)
+    {
         interactor.data.currentItem = this;
         holderCharacter = interactor;
         isKinematic = true;

@@ -1,8 +1,8 @@
 // Plain stand-in of the Crispberry PiPhone mod for running the plug-in off the game: the phone
 // plug-in (owns a Screen Space Overlay canvas with a 360x640 / 640x360 phone screen) and the static
 // PiPhoneApi apps talk to. Besides the members the plug-in calls, PiPhoneApi has host calls that
-// stand for a player's actions (Show, Install, Uninstall, Back, PressShade), read-outs of what the
-// phone shows (HomeApps, StoreApps, Notices, CurrentTitle, ShadeButtons, Describe) and Reset.
+// stand for a player's actions (Install, Back, PressShade) and read-outs of what the phone shows
+// (Apps, HomeApps, StoreApps, Notices, Describe) for the example host.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -185,7 +185,7 @@ namespace Crispberry_PiPhone
         /// <summary>Keeps the notice in Notices, shows it on the phone canvas for NoticeSeconds and logs it.</summary>
         public static void Notify(string appId, string title, string message)
         {
-            var notice = new PiPhoneNotice { AppId = appId, Title = title, Message = message, At = Time.unscaledTime };
+            var notice = new PiPhoneNotice { AppId = appId, Title = title, Message = message };
             Notices.Add(notice);
             Log.LogMessage("Notice " + notice);
             if (_noticeLabel == null) return;
@@ -196,14 +196,6 @@ namespace Crispberry_PiPhone
 
         // ------------------------------------------------------------------ host calls (player actions)
 
-        /// <summary>The player pulls the phone out: shows it on the home screen (or the open app).</summary>
-        public static bool Show()
-        {
-            if (!IsReady) return false;
-            SetShown(true);
-            return true;
-        }
-
         /// <summary>The player installs an app listed in the store. True when it is installed afterwards.</summary>
         public static bool Install(string appId)
         {
@@ -213,17 +205,6 @@ namespace Crispberry_PiPhone
             if (!app.ListedInStore) { Log.LogWarning("Install: " + app.Id + " is not in the store"); return false; }
             _installed.Add(app.Id);
             Log.LogInfo("Installed " + app.Id);
-            RefreshScreen();
-            return true;
-        }
-
-        /// <summary>The player removes a store-installed app (closing it if open). Preinstalled apps stay.</summary>
-        public static bool Uninstall(string appId)
-        {
-            PiPhoneApp app;
-            if (!TryGetApp(appId, out app) || app.Preinstalled || !_installed.Contains(app.Id)) return false;
-            if (_current != null && _current.App == app) CloseCurrentApp();
-            _installed.Remove(app.Id);
             RefreshScreen();
             return true;
         }
@@ -260,9 +241,6 @@ namespace Crispberry_PiPhone
         // ------------------------------------------------------------------ read-outs
 
         public static IReadOnlyList<PiPhoneApp> Apps => _apps;
-        public static IReadOnlyList<PiPhoneCategory> Categories => _categories;
-        public static IReadOnlyList<PiPhoneKeybind> Keybinds => _keybinds;
-        public static IReadOnlyList<PiPhoneLanguage> Languages => _languages;
         /// <summary>Installed apps with ShowOnHome, by SortOrder then name.</summary>
         public static List<PiPhoneApp> HomeApps => _apps.Where(a => a.ShowOnHome && IsInstalled(a.Id))
             .OrderBy(a => a.SortOrder).ThenBy(AppName, StringComparer.OrdinalIgnoreCase).ToList();
@@ -270,31 +248,9 @@ namespace Crispberry_PiPhone
         public static List<PiPhoneApp> StoreApps => _apps.Where(a => a.ListedInStore)
             .OrderBy(a => a.SortOrder).ThenBy(AppName, StringComparer.OrdinalIgnoreCase).ToList();
         /// <summary>Visible shade buttons, by SortOrder.</summary>
-        public static List<PiPhoneShadeButton> ShadeButtons => _shade.Where(b => b.DefaultVisible).OrderBy(b => b.SortOrder).ToList();
+        private static List<PiPhoneShadeButton> ShadeButtons => _shade.Where(b => b.DefaultVisible).OrderBy(b => b.SortOrder).ToList();
         /// <summary>Title of the open app: what it passed to SetTitle, else its name. Null on home.</summary>
-        public static string CurrentTitle => _current == null ? null : _current.Title ?? AppName(_current.App);
-        /// <summary>The open app's host, or null.</summary>
-        public static IPiPhoneHost CurrentHost => _current;
-        public static bool WallpaperPaused => _current != null && _current.WallpaperPaused;
-        /// <summary>Shown, and not in an app that allows play-through.</summary>
-        public static bool BlocksGameInput => IsOpen && (_current == null || !_current.App.AllowPlayThrough);
-        public static Canvas PhoneCanvas => _canvas;
-        public static RectTransform PhoneScreen => _screen;
-        /// <summary>Language code used for app names ("app." + id strings).</summary>
-        public static string Language { get; set; } = "en";
-
-        /// <summary>A language string in Language (falling back to "en"), else fallback.</summary>
-        public static string Text(string key, string fallback)
-        {
-            string s;
-            foreach (string code in new[] { Language, "en" })
-            {
-                PiPhoneLanguage l = _languages.FirstOrDefault(x => string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase));
-                if (l?.Strings != null && l.Strings.TryGetValue(key, out s) && !string.IsNullOrEmpty(s)) return s;
-            }
-            return fallback;
-        }
-
+        private static string CurrentTitle => _current == null ? null : _current.Title ?? AppName(_current.App);
         /// <summary>One line on what the phone shows, e.g. "app x 'Title' landscape" or "home portrait: A, B".</summary>
         public static string Describe()
         {
@@ -303,21 +259,6 @@ namespace Crispberry_PiPhone
             string orient = _landscape ? "landscape" : "portrait";
             if (_current != null) return "app " + _current.App.Id + " '" + CurrentTitle + "' " + orient;
             return "home " + orient + ": " + string.Join(", ", HomeApps.Select(AppName));
-        }
-
-        /// <summary>For tests: forgets every registration, install, notice and the phone itself (load it again).</summary>
-        public static void Reset()
-        {
-            if (_root != null) UnityEngine.Object.DestroyImmediate(_root);
-            _apps.Clear(); _categories.Clear(); _keybinds.Clear(); _shade.Clear(); _languages.Clear();
-            _installed.Clear(); Notices.Clear();
-            ForgetUi();
-            _owner = null;
-            IsReady = false;
-            _open = false;
-            _landscape = false;
-            _current = null;
-            Language = "en";
         }
 
         // ------------------------------------------------------------------ phone plug-in side
@@ -469,7 +410,7 @@ namespace Crispberry_PiPhone
             _noticeUntil = -1f;
         }
 
-        private static string AppName(PiPhoneApp app) { return Text("app." + app.Id, app.DisplayName ?? app.Id); }
+        private static string AppName(PiPhoneApp app) { return app.DisplayName ?? app.Id; }
 
         private static RectTransform NewRect(string name, Transform parent)
         {

@@ -1,6 +1,6 @@
 // Plain stand-in of the Crispberry PiPhone mod for running the plug-in off the game: the app,
-// host, keybind, shade button and language types, with only the members the plug-in uses plus a
-// few read-outs (installed art, notices, categories) for the example host.
+// host, keybind, shade button and language types, with only the members the plug-in uses plus the
+// notices for the example host.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -22,6 +22,7 @@ namespace Crispberry_PiPhone
     public class PiPhoneApp
     {
         private readonly List<byte[]> _screenshots = new List<byte[]>();
+        private byte[] _iconPng;
 
         public string Id { get; set; }
         public string DisplayName { get; set; }
@@ -51,14 +52,10 @@ namespace Crispberry_PiPhone
         public Func<bool> OnBack { get; set; }
         public Action OnOrientation { get; set; }
 
-        /// <summary>PNG bytes set by SetIcon, or null.</summary>
-        public byte[] IconPng { get; private set; }
-        public IReadOnlyList<byte[]> Screenshots => _screenshots;
-
         public void SetIcon(byte[] png)
         {
             if (png == null) throw new ArgumentNullException(nameof(png));
-            IconPng = (byte[])png.Clone();
+            _iconPng = (byte[])png.Clone();
         }
 
         public void AddScreenshot(byte[] png)
@@ -66,8 +63,6 @@ namespace Crispberry_PiPhone
             if (png == null) throw new ArgumentNullException(nameof(png));
             _screenshots.Add((byte[])png.Clone());
         }
-
-        public override string ToString() { return DisplayName + " (" + Id + ")"; }
     }
 
     /// <summary>A key the phone watches every frame; OnPressed runs when it goes down with its modifier.</summary>
@@ -106,12 +101,12 @@ namespace Crispberry_PiPhone
         public Dictionary<string, string> Strings { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     }
 
-    /// <summary>Read-out: a store category from RegisterCategory.</summary>
-    public class PiPhoneCategory
+    /// <summary>A store category from RegisterCategory.</summary>
+    internal class PiPhoneCategory
     {
-        public string Id { get; internal set; }
-        public string Name { get; internal set; }
-        public int SortOrder { get; internal set; }
+        internal string Id;
+        internal string Name;
+        internal int SortOrder;
     }
 
     /// <summary>Read-out: one notice from Notify.</summary>
@@ -120,8 +115,6 @@ namespace Crispberry_PiPhone
         public string AppId { get; internal set; }
         public string Title { get; internal set; }
         public string Message { get; internal set; }
-        /// <summary>Time.unscaledTime when posted.</summary>
-        public float At { get; internal set; }
         public override string ToString() { return "[" + AppId + "] " + Title + ": " + Message; }
     }
 }
