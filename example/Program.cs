@@ -160,6 +160,8 @@ namespace Example
             if (leaf != null && ((Behaviour)leaf).enabled) { found.Add(leaf); return; }
             TextMeshProUGUI label = t.GetComponent<TextMeshProUGUI>();
             if (label != null && label.enabled && !string.IsNullOrWhiteSpace(label.text)) found.Add(label);
+            Image art = t.GetComponent<Image>();
+            if (art != null && art.sprite != null && art.sprite.texture != null && art.sprite.texture.name.StartsWith("SSS_")) found.Add(art);
             for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), found);
         }
 
@@ -169,6 +171,8 @@ namespace Example
             if (field != null) return "{" + (field.placeholder as TMP_Text)?.text + ": " + field.text + "}";
             var button = c as Button;
             if (button != null) return "[" + Label(button) + "]" + (button.interactable ? "" : " (disabled)");
+            var art = c as Image;
+            if (art != null) return "<" + art.sprite.texture.name.Substring(4) + ">";
             return ((TextMeshProUGUI)c).text.Replace("\n", " ");
         }
 

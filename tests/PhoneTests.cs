@@ -21,7 +21,7 @@ namespace Tests
             joey.End("wait 0.5", "phone", "key LeftAlt+B", "wait 0.7", "phone", "screen", "click Add 8",
                 "phone rotate", "wait 0.5", "phone", "screen", "click Cart 1", "click Checkout", "wait 0.5", "phone back", "phone back", "phone",
                 "phone shade Summit Shop", "wait 0.7", "click Settings", "click Always landscape (app): on", "phone close",
-                "phone open Summit Supply Shop", "wait 0.7", "phone", "key LeftAlt+B", "wait 0.1", "phone");
+                "phone open Summit Supply Shop", "screen", "wait 0.7", "phone", "key LeftAlt+B", "wait 0.1", "phone");
             joey.Finish();
             host.End();
             host.Finish();
@@ -48,6 +48,9 @@ namespace Tests
             Assert.StartsWith("phone: home portrait: Summit Supply Shop", joey.After("phone", 4)[0]);
             // Always landscape turned off: the app opens in portrait; Alt+B closes the phone.
             Assert.EndsWith("portrait", joey.After("phone", 5)[0]);
+            // The splash covers the first frames of an opening.
+            Assert.Contains("<splash-bg-tall.jpg>", joey.Screen(4));
+            Assert.Contains("<splash-logo.jpg>", joey.Screen(4));
             Assert.Equal("phone: phone hidden", joey.After("phone", 6)[0]);
             Assert.Contains("AlwaysOpenLandscape = False", joey.File("BepInEx", "config", "telvedex.Summit_Supply_Shop.cfg"));
         }

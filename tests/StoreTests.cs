@@ -122,7 +122,8 @@ namespace Tests
             List<string> inventory = joey.After("inventory");
             Assert.Equal(new[] { "pocket 1: Marshmallow", "pocket 2: Marshmallow", "pocket 3: Marshmallow", "backpack: Backpack",
                 "  bag 1: Marshmallow", "  bag 2: Marshmallow", "  bag 3: Marshmallow", "  bag 4: Marshmallow" }, inventory.Take(8));
-            Assert.Equal(2, string.Join(", ", inventory.Skip(8)).Split("Marshmallow").Length - 1);
+            Assert.Equal("hands: Marshmallow", inventory[8]);
+            Assert.Equal("ground: Marshmallow", inventory[9]);
         }
 
         // ---- a raw room member (Photon stand-in RoomPeer) talking the shop's protocol to an example host

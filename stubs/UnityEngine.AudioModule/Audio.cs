@@ -1,5 +1,5 @@
 // Plain stand-in of Unity's AudioClip and AudioSource for building and running the plug-in off
-// the game. Nothing is heard: AudioSource.Played records every PlayOneShot/Play.
+// the game. Nothing is heard: AudioSource.Played records every PlayOneShot.
 using System;
 using System.Collections.Generic;
 
@@ -12,8 +12,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? samples / (float)frequency : 0f;
-        public bool loadInBackground => false;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -29,12 +27,6 @@ namespace UnityEngine
             Array.Copy(data, 0, m_Data, offsetSamples * channels, data.Length);
             return true;
         }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0) return false;
-            Array.Copy(m_Data, offsetSamples * channels, data, 0, Math.Max(0, Math.Min(data.Length, m_Data.Length - offsetSamples * channels)));
-            return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour
@@ -46,18 +38,14 @@ namespace UnityEngine
             public PlayRecord(AudioClip clip, float volumeScale, float volume) { this.clip = clip; this.volumeScale = volumeScale; this.volume = volume; }
         }
         private float m_Volume = 1f;
-        /// <summary>Stand-in: every PlayOneShot / Play call, in order.</summary>
+        /// <summary>Stand-in: every PlayOneShot call, in order.</summary>
         public List<PlayRecord> Played { get; } = new List<PlayRecord>();
 
-        public AudioClip clip { get; set; }
         public float volume { get => m_Volume; set => m_Volume = Mathf.Clamp01(value); }
-        public float pitch { get; set; } = 1f;
         public bool playOnAwake { get; set; } = true;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public float spatialBlend { get; set; }
         public bool ignoreListenerPause { get; set; }
-        public bool isPlaying { get; private set; }
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
@@ -65,7 +53,5 @@ namespace UnityEngine
             if (clip == null) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; }
             Played.Add(new PlayRecord(clip, volumeScale, m_Volume));
         }
-        public void Play() { if (clip != null) { Played.Add(new PlayRecord(clip, 1f, m_Volume)); isPlaying = true; } }
-        public void Stop() => isPlaying = false;
     }
 }

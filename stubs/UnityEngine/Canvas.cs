@@ -14,7 +14,6 @@ public sealed class Canvas : Behaviour {
     float m_ScaleFactor = 1f;
     public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
     public int sortingOrder { get; set; }
-    public bool overrideSorting { get; set; }
     public float referencePixelsPerUnit { get; set; } = 100f;
     public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
     public bool isRootCanvas { get { var p = transform.parent; return p == null || p.GetComponentInParent<Canvas>(true) == null; } }
@@ -32,16 +31,10 @@ public sealed class Canvas : Behaviour {
     public static void ForceUpdateCanvases() { }
 }
 
-public sealed class CanvasRenderer : Component {
-    float m_Alpha = 1f;
-    public bool cull { get; set; }
-    public float GetAlpha() => m_Alpha;
-    public void SetAlpha(float alpha) => m_Alpha = alpha;
-}
+public sealed class CanvasRenderer : Component { }
 
 public sealed class CanvasGroup : Behaviour {
     public float alpha { get; set; } = 1f;
     public bool interactable { get; set; } = true;
-    public bool blocksRaycasts { get; set; } = true;
     public bool ignoreParentGroups { get; set; }
 }

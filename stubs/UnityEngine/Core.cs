@@ -1,5 +1,5 @@
 // Plain stand-in of Unity's core object model (Object, GameObject, Component, Behaviour,
-// MonoBehaviour, Transform, coroutines, Debug, Application, Resources) for building and
+// MonoBehaviour, Transform, coroutines, Debug, Application) for building and
 // running the plug-in off the game. Frames are driven by UnityEngine.Engine (Engine.cs).
 using System;
 using System.Collections;
@@ -14,8 +14,6 @@ public enum FindObjectsInactive { Exclude = 0, Include = 1 }
 public sealed class RequireComponent : Attribute {
     public Type m_Type0, m_Type1, m_Type2;
     public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-    public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-    public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
 }
 [AttributeUsage(AttributeTargets.Class, Inherited = true)] public sealed class DisallowMultipleComponent : Attribute { }
 [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
@@ -55,7 +53,6 @@ public class Object {
     // ---- destruction
     public static void Destroy(Object obj) => Destroy(obj, 0f);
     public static void Destroy(Object obj, float t) { if (Alive(obj)) Engine.QueueDestroy(obj, t); }
-    public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
 
     public static void DontDestroyOnLoad(Object target) {
         GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -68,11 +65,8 @@ public class Object {
     }
 
     // ---- instantiation
-    public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false, null, null);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, null, null);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Engine.Clone(original, parent, worldPositionStays, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, true, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, true, position, rotation);
 
     // ---- finding
     internal static List<T> FindAll<T>(bool includeInactive) where T : class {
@@ -87,13 +81,9 @@ public class Object {
         }
         return result;
     }
-    public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
     public static T FindObjectOfType<T>(bool includeInactive) where T : Object { var l = FindAll<T>(includeInactive); return l.Count > 0 ? l[0] : null; }
     public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false).ToArray();
-    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive).ToArray();
-    public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
     public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-    public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
 }
 
 public class ScriptableObject : Object {
@@ -108,7 +98,6 @@ public sealed class GameObject : Object {
     internal int m_SceneHandle;
     internal bool m_Destroying;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) {
         m_Name = name ?? string.Empty;
         m_SceneHandle = SceneManager.ActiveHandle;
@@ -122,8 +111,6 @@ public sealed class GameObject : Object {
     public Transform transform => m_Transform;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
-    public bool CompareTag(string tag) => this.tag == tag;
-    public Scene scene => new Scene(m_SceneHandle);
     public bool activeSelf => m_ActiveSelf;
     public bool activeInHierarchy {
         get {
@@ -191,7 +178,6 @@ public sealed class GameObject : Object {
     public T[] GetComponents<T>() { var l = new List<T>(); CollectOwn(l); return l.ToArray(); }
     internal void CollectOwn<T>(List<T> into) { foreach (var c in m_Components) if (!c.m_Destroyed && c is T t) into.Add(t); }
 
-    public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
     public Component GetComponentInChildren(Type type, bool includeInactive) {
         if (includeInactive || activeInHierarchy) {
@@ -204,7 +190,6 @@ public sealed class GameObject : Object {
         }
         return null;
     }
-    public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); CollectChildren(l, includeInactive); return l.ToArray(); }
     internal void CollectChildren<T>(List<T> into, bool includeInactive) {
         if (includeInactive || activeInHierarchy) CollectOwn(into);
@@ -228,20 +213,13 @@ public class Component : Object {
     public GameObject gameObject => m_GameObject;
     public Transform transform => m_GameObject?.m_Transform;
     public override string name { get => m_GameObject != null ? m_GameObject.name : m_Name; set { if (m_GameObject != null) m_GameObject.name = value; else m_Name = value; } }
-    public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
-    public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
 
     public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
     public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-    public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-    public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_GameObject.GetComponentInChildren(type, includeInactive);
-    public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
     public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-    public Component GetComponentInParent(Type type, bool includeInactive = false) => m_GameObject.GetComponentInParent(type, includeInactive);
 }
 
 public class Behaviour : Component {
@@ -272,7 +250,6 @@ public class MonoBehaviour : Behaviour {
         return Engine.StartCoroutine(this, routine);
     }
     public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_Owner == this) routine.Stop(); }
-    public void StopCoroutine(IEnumerator routine) { foreach (var c in m_Coroutines.ToArray()) if (c.m_Root == routine) c.Stop(); }
     public void StopAllCoroutines() { foreach (var c in m_Coroutines.ToArray()) c.Stop(); }
 }
 
@@ -308,22 +285,11 @@ public class WaitForSecondsRealtime : CustomYieldInstruction {
     public override void Reset() { m_WaitUntilTime = -1f; }
 }
 
-public sealed class WaitUntil : CustomYieldInstruction {
-    readonly Func<bool> m_Predicate;
-    public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-    public override bool keepWaiting => !m_Predicate();
-}
-public sealed class WaitWhile : CustomYieldInstruction {
-    readonly Func<bool> m_Predicate;
-    public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-    public override bool keepWaiting => m_Predicate();
-}
 
 // A running coroutine; stepped by the Engine frame loop.
 public sealed class Coroutine : YieldInstruction {
     internal enum Wait { NextFrame, ScaledTime, EndOfFrame, Routine }
     internal MonoBehaviour m_Owner;
-    internal IEnumerator m_Root;
     internal readonly Stack<IEnumerator> m_Stack = new();
     internal bool m_Done;
     internal Wait m_Wait;
@@ -389,13 +355,9 @@ public static class Debug {
     }
     static string Str(object o) => o == null ? "Null" : o.ToString();
     public static void Log(object message) => Write(LogType.Log, Str(message));
-    public static void Log(object message, Object context) => Write(LogType.Log, Str(message));
     public static void LogWarning(object message) => Write(LogType.Warning, Str(message));
-    public static void LogWarning(object message, Object context) => Write(LogType.Warning, Str(message));
     public static void LogError(object message) => Write(LogType.Error, Str(message));
-    public static void LogError(object message, Object context) => Write(LogType.Error, Str(message));
     public static void LogException(Exception exception) => Write(LogType.Exception, exception?.GetType().Name + ": " + exception?.Message, exception?.StackTrace ?? "");
-    public static void LogException(Exception exception, Object context) => LogException(exception);
 }
 
 public static class Application {
@@ -407,10 +369,4 @@ public static class Application {
     internal static void RaiseQuitting() => quitting?.Invoke();
     internal static void ClearQuitting() { quitting = null; }
 
-    public static bool isPlaying => true;
-    public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "unity-stand-in");
-    // Same as Engine.Quit().
-    public static void Quit() => Engine.Quit();
 }
-
-public static class Resources { public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindAll<T>(true).ToArray(); }

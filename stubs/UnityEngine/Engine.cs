@@ -2,7 +2,7 @@
 // Engine is NOT Unity API: it is how a host drives this stand-in.
 //   RunFrame(dt = 1/60): Time advances (frameCount++ first, as in Unity), queued Input applies,
 //     Start (behaviours not yet started), Update, coroutines, LateUpdate, WaitForEndOfFrame
-//     coroutines, then queued Destroys. RunFrames(n, dt), RunFor(seconds, dt).
+//     coroutines, then queued Destroys. RunFor(seconds, dt).
 //   Quit(): OnApplicationQuit, Application.quitting, then every object is destroyed
 //     (OnDisable/OnDestroy); RunFrame does nothing afterwards until Reset().
 //   Reset(): destroys everything at once WITH OnDisable/OnDestroy, then resets Time, Input,
@@ -28,8 +28,6 @@ public static class Engine {
 
     // Live root GameObjects of every scene, in creation / sibling order.
     public static GameObject[] RootObjects => s_Roots.ToArray();
-    // True after Quit() until Reset().
-    public static bool HasQuit => s_Quit;
 
     public static void RunFrame(float deltaTime = 1f / 60f) {
         if (s_Quit) return;
@@ -43,7 +41,6 @@ public static class Engine {
         RunCoroutines(true);
         ProcessDestroyQueue();
     }
-    public static void RunFrames(int count, float deltaTime = 1f / 60f) { for (int i = 0; i < count; i++) RunFrame(deltaTime); }
     // Runs frames of deltaTime until at least the given unscaled seconds have passed.
     public static void RunFor(float seconds, float deltaTime = 1f / 60f) {
         float end = Time.unscaledTime + seconds - 1e-5f;
@@ -86,7 +83,6 @@ public static class Engine {
     internal static List<Object> LiveObjects() => new List<Object>(s_Objects.Values);
     internal static void AddRoot(GameObject go) { if (!s_Roots.Contains(go)) s_Roots.Add(go); }
     internal static void RemoveRoot(GameObject go) => s_Roots.Remove(go);
-    internal static int RootIndex(GameObject go) => s_Roots.IndexOf(go);
     internal static void MoveRoot(GameObject go, int index) {
         if (!s_Roots.Remove(go)) return;
         s_Roots.Insert(Mathf.Clamp(index, 0, s_Roots.Count), go);
@@ -171,7 +167,7 @@ public static class Engine {
     // ------------------------------------------------------------ coroutines
 
     internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine) {
-        var c = new Coroutine { m_Owner = owner, m_Root = routine };
+        var c = new Coroutine { m_Owner = owner };
         c.m_Stack.Push(routine);
         owner.m_Coroutines.Add(c);
         s_Coroutines.Add(c);

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine.EventSystems;
 
 public interface IEventSystemHandler { }
-public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
 public interface IInitializePotentialDragHandler : IEventSystemHandler { void OnInitializePotentialDrag(PointerEventData eventData); }
 public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
 public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
@@ -13,7 +12,6 @@ public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerE
 public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
 public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
 public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
 
 public abstract class UIBehaviour : MonoBehaviour {
     protected virtual void Awake() { }
@@ -22,7 +20,6 @@ public abstract class UIBehaviour : MonoBehaviour {
     protected virtual void OnDisable() { }
     protected virtual void OnDestroy() { }
     public virtual bool IsActive() => isActiveAndEnabled;
-    public bool IsDestroyed() => m_Destroyed;
 }
 
 public abstract class BaseRaycaster : UIBehaviour { }
@@ -37,7 +34,6 @@ public class EventSystem : UIBehaviour {
     }
     internal static void ResetState() => s_Systems.Clear();
     public GameObject currentSelectedGameObject => m_Selected ? m_Selected : null;
-    public bool alreadySelecting => m_Selecting;
 
     public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
     public void SetSelectedGameObject(GameObject selected, BaseEventData pointer) {
@@ -57,23 +53,13 @@ public class EventSystem : UIBehaviour {
 }
 
 public class BaseEventData {
-    public bool used { get; private set; }
-    public void Use() => used = true;
-    readonly EventSystem m_EventSystem;
-    public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-    public GameObject selectedObject { get => m_EventSystem ? m_EventSystem.currentSelectedGameObject : null; set { if (m_EventSystem) m_EventSystem.SetSelectedGameObject(value, this); } }
+    public BaseEventData(EventSystem eventSystem) { }
 }
 
 public class PointerEventData : BaseEventData {
     public enum InputButton { Left = 0, Right = 1, Middle = 2 }
     public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-    public GameObject pointerPress { get; set; }
-    public GameObject pointerDrag { get; set; }
     public Vector2 position { get; set; }
-    public Vector2 delta { get; set; }
-    public Vector2 pressPosition { get; set; }
     public Vector2 scrollDelta { get; set; }
-    public int clickCount { get; set; }
-    public bool dragging { get; set; }
     public InputButton button { get; set; } = InputButton.Left;
 }

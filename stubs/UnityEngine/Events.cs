@@ -14,28 +14,17 @@ public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 public abstract class UnityEventBase {
     internal readonly List<Delegate> m_Calls = new();
     public void RemoveAllListeners() => m_Calls.Clear();
-    // Stand-in only: number of runtime listeners.
-    public int ListenerCount => m_Calls.Count;
     internal void Add(Delegate d) { if (d != null) m_Calls.Add(d); }
-    internal void Remove(Delegate d) { int i = m_Calls.LastIndexOf(d); if (i >= 0) m_Calls.RemoveAt(i); }
     internal Delegate[] Snapshot() => m_Calls.ToArray();
 }
 
 [Serializable]
 public class UnityEvent : UnityEventBase {
     public void AddListener(UnityAction call) => Add(call);
-    public void RemoveListener(UnityAction call) => Remove(call);
     public void Invoke() { foreach (UnityAction d in Snapshot()) d(); }
 }
 [Serializable]
 public class UnityEvent<T0> : UnityEventBase {
     public void AddListener(UnityAction<T0> call) => Add(call);
-    public void RemoveListener(UnityAction<T0> call) => Remove(call);
     public void Invoke(T0 arg0) { foreach (UnityAction<T0> d in Snapshot()) d(arg0); }
-}
-[Serializable]
-public class UnityEvent<T0, T1> : UnityEventBase {
-    public void AddListener(UnityAction<T0, T1> call) => Add(call);
-    public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
-    public void Invoke(T0 arg0, T1 arg1) { foreach (UnityAction<T0, T1> d in Snapshot()) d(arg0, arg1); }
 }

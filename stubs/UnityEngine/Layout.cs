@@ -11,10 +11,8 @@ public interface ILayoutElement
 {
     float minWidth { get; }
     float preferredWidth { get; }
-    float flexibleWidth { get; }
     float minHeight { get; }
     float preferredHeight { get; }
-    float flexibleHeight { get; }
     int layoutPriority { get; }
 }
 public interface ILayoutIgnorer { bool ignoreLayout { get; } }
@@ -39,13 +37,10 @@ public abstract class LayoutGroup : UIBehaviour, ILayoutElement
     public RectOffset padding { get => m_Padding; set => m_Padding = value ?? new RectOffset(); }
     public TextAnchor childAlignment { get; set; } = TextAnchor.UpperLeft;
     internal abstract float Total(int axis, Func<RectTransform, int, float> child);
-    RectTransform Rt => (RectTransform)transform;
     public virtual float minWidth => Total(0, LayoutUtility.GetMinSize);
     public virtual float preferredWidth => Total(0, LayoutUtility.GetPreferredSize);
-    public virtual float flexibleWidth => -1f;
     public virtual float minHeight => Total(1, LayoutUtility.GetMinSize);
     public virtual float preferredHeight => Total(1, LayoutUtility.GetPreferredSize);
-    public virtual float flexibleHeight => -1f;
     public virtual int layoutPriority => 0;
     internal int ChildCount { get { int n = 0; foreach (Transform t in transform) if (LayoutUtility.InLayout(t)) n++; return n; } }
 }
@@ -57,7 +52,6 @@ public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     public bool childForceExpandHeight { get; set; } = true;
     public bool childControlWidth { get; set; } = true;
     public bool childControlHeight { get; set; } = true;
-    public bool reverseArrangement { get; set; }
     internal abstract bool IsVertical { get; }
     internal override float Total(int axis, Func<RectTransform, int, float> size)
     {
@@ -120,10 +114,8 @@ public static class LayoutUtility
     public static float GetPreferredSize(RectTransform rect, int axis) => axis == 0 ? GetPreferredWidth(rect) : GetPreferredHeight(rect);
     public static float GetMinWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.minWidth, 0f);
     public static float GetPreferredWidth(RectTransform rect) => Mathf.Max(GetMinWidth(rect), GetLayoutProperty(rect, e => e.preferredWidth, 0f));
-    public static float GetFlexibleWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleWidth, 0f);
     public static float GetMinHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.minHeight, 0f);
     public static float GetPreferredHeight(RectTransform rect) => Mathf.Max(GetMinHeight(rect), GetLayoutProperty(rect, e => e.preferredHeight, 0f));
-    public static float GetFlexibleHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleHeight, 0f);
     // uGUI's rule: the highest layoutPriority with a non-negative value wins; ties take the largest.
     public static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue)
     {
@@ -147,5 +139,4 @@ public static class LayoutUtility
 public static class LayoutRebuilder
 {
     public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
-    public static void MarkLayoutForRebuild(RectTransform rect) { }
 }

@@ -11,23 +11,14 @@ public struct Vector2 : IEquatable<Vector2> {
     public float this[int i] { get => i == 0 ? x : y; set { if (i == 0) x = value; else y = value; } }
     public static Vector2 zero => new Vector2(0, 0);
     public static Vector2 one => new Vector2(1, 1);
-    public static Vector2 up => new Vector2(0, 1);
-    public static Vector2 right => new Vector2(1, 0);
-    public float magnitude => (float)Math.Sqrt(x * x + y * y);
     public float sqrMagnitude => x * x + y * y;
     public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => a * d;
     public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
-    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
     public bool Equals(Vector2 o) => x == o.x && y == o.y;
     public override bool Equals(object o) => o is Vector2 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y);
@@ -39,7 +30,6 @@ public struct Vector2Int : IEquatable<Vector2Int> {
     public Vector2Int(int x, int y) { this.x = x; this.y = y; }
     public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
     public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
-    public static implicit operator Vector2(Vector2Int v) => new Vector2(v.x, v.y);
     public bool Equals(Vector2Int o) => this == o;
     public override bool Equals(object o) => o is Vector2Int v && this == v;
     public override int GetHashCode() => HashCode.Combine(x, y);
@@ -49,7 +39,6 @@ public struct Vector2Int : IEquatable<Vector2Int> {
 public struct Vector3 : IEquatable<Vector3> {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) : this(x, y, 0) { }
     public static Vector3 zero => new Vector3(0, 0, 0);
     public static Vector3 one => new Vector3(1, 1, 1);
     public static Vector3 up => new Vector3(0, 1, 0);
@@ -60,11 +49,9 @@ public struct Vector3 : IEquatable<Vector3> {
     public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
     public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-    public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator *(float d, Vector3 a) => a * d;
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
@@ -88,7 +75,6 @@ public struct Quaternion {
     public static Quaternion identity => new Quaternion(0, 0, 0, 1);
     // Degrees; Unity order (z, then x, then y).
     public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
     public static Quaternion AngleAxis(float angle, Vector3 axis) {
         axis = axis.normalized;
         float h = angle * Mathf.Deg2Rad * 0.5f, s = (float)Math.Sin(h);
@@ -115,10 +101,6 @@ public struct Color : IEquatable<Color> {
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new Color(1, 1, 1, 1);
     public static Color black => new Color(0, 0, 0, 1);
-    public static Color clear => new Color(0, 0, 0, 0);
-    public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
-    public static bool operator ==(Color a, Color b) => a.Equals(b);
-    public static bool operator !=(Color a, Color b) => !a.Equals(b);
     public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
     public override bool Equals(object o) => o is Color c && Equals(c);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -129,7 +111,6 @@ public struct Rect {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-    public Vector2 position => new Vector2(x, y);
     public Vector2 size => new Vector2(width, height);
     public Vector2 min => new Vector2(xMin, yMin);
     public float xMin => Math.Min(x, x + width);
@@ -152,11 +133,9 @@ public class RectOffset {
 }
 
 public static class Mathf {
-    public const float PI = (float)Math.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
+    public const float PI = (float)Math.PI, Deg2Rad = PI / 180f;
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int v) => Math.Abs(v);
     public static float Min(float a, float b) => a < b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
@@ -164,22 +143,16 @@ public static class Mathf {
     public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
-    public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
-    public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Log(float f, float p) => (float)Math.Log(f, p);
-    public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
 }
 
 public static class Random {
     static System.Random s_Rng = new System.Random();
-    // Seeds the generator (deterministic runs).
-    public static void InitState(int seed) => s_Rng = new System.Random(seed);
     public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)s_Rng.NextDouble() * (maxInclusive - minInclusive);
     // Exclusive max; min when max &lt;= min.
     public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_Rng.Next(minInclusive, maxExclusive);
-    public static float value => (float)s_Rng.NextDouble();
 }

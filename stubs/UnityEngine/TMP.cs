@@ -20,10 +20,9 @@ public enum TextAlignmentOptions {
 }
 public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
 
-public abstract class TMP_Asset : ScriptableObject { public int hashCode { get; set; } }
+public abstract class TMP_Asset : ScriptableObject { }
 
 public class TMP_Character {
-    public TMP_Character() { }
     public TMP_Character(uint unicode, uint glyphIndex) { this.unicode = unicode; this.glyphIndex = glyphIndex; }
     public uint unicode { get; set; }
     public uint glyphIndex { get; set; }
@@ -36,7 +35,6 @@ public class TMP_FontAsset : TMP_Asset {
     public Dictionary<uint, TMP_Character> characterLookupTable { get; } = new Dictionary<uint, TMP_Character>();
     public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
 
-    public bool HasCharacter(int character) => characterLookupTable.ContainsKey((uint)character);
     public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) {
         if (characterLookupTable.ContainsKey(character)) return true;
         if (searchFallbacks && fallbackFontAssetTable != null)
@@ -66,7 +64,6 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement {
     static readonly Regex s_Tags = new Regex("<[^>]*>");
 
     public virtual string text { get => m_text; set => m_text = value ?? string.Empty; }
-    public void SetText(string sourceText) => text = sourceText;
     public TMP_FontAsset font { get => m_fontAsset; set => m_fontAsset = value; }
     public float fontSize { get; set; } = 36f;
     public float fontSizeMin { get; set; } = 18f;
@@ -81,7 +78,6 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement {
     public bool richText { get; set; } = true;
 
     protected override void Awake() { if (m_fontAsset == null) m_fontAsset = TMP_Settings.defaultFontAsset; }
-    public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
 
     float EffectiveSize => enableAutoSizing ? fontSizeMax : fontSize;
 
@@ -108,15 +104,12 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement {
         return new Vector2(longest * charW + margin.x + margin.z, lines * lineH + margin.y + margin.w);
     }
 
-    public Vector2 GetPreferredValues() => GetPreferredValues(m_text, float.PositiveInfinity, float.PositiveInfinity);
     public Vector2 GetPreferredValues(string text, float width, float height) => Measure(text, float.IsInfinity(width) ? 0f : width);
     public virtual float preferredWidth => Measure(m_text, 0f).x;
     public virtual float preferredHeight => Measure(m_text, rectTransform != null ? rectTransform.rect.width : 0f).y;
 
     public virtual float minWidth => 0f;
-    public virtual float flexibleWidth => -1f;
     public virtual float minHeight => 0f;
-    public virtual float flexibleHeight => -1f;
     public virtual int layoutPriority => 0;
 }
 
@@ -124,7 +117,7 @@ public class TextMeshProUGUI : TMP_Text { }
 
 // Setting text filters it by contentType and characterLimit and raises onValueChanged when it
 // changes. Editing: ActivateInputField, then DeactivateInputField raises onEndEdit.
-public class TMP_InputField : Selectable, ISubmitHandler {
+public class TMP_InputField : Selectable {
     public enum ContentType { Standard = 0, Autocorrected = 1, IntegerNumber = 2, DecimalNumber = 3, Alphanumeric = 4, Name = 5, EmailAddress = 6, Password = 7, Pin = 8, Custom = 9 }
     public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
     [Serializable] public class OnChangeEvent : UnityEvent<string> { }
@@ -192,7 +185,6 @@ public class TMP_InputField : Selectable, ISubmitHandler {
     public void DeactivateInputField(bool clearSelection = false) { if (!isFocused) return; isFocused = false; onEndEdit.Invoke(m_Text); }
     public override void OnSelect(BaseEventData eventData) { onSelect.Invoke(m_Text); ActivateInputField(); }
     public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); onDeselect.Invoke(m_Text); }
-    public virtual void OnSubmit(BaseEventData eventData) { if (IsActive()) ActivateInputField(); }
     protected override void OnDisable() => DeactivateInputField();
 
     // ---- stand-in host helpers (not TMP API)

@@ -6,16 +6,12 @@ using System;
 namespace UnityEngine;
 
 public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
 public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
 public class Texture : Object {
     internal int m_Width, m_Height;
     public virtual int width { get => m_Width; set => m_Width = value; }
     public virtual int height { get => m_Height; set => m_Height = value; }
-    public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-    public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 }
 
 public sealed class Texture2D : Texture {
@@ -25,7 +21,6 @@ public sealed class Texture2D : Texture {
     public TextureFormat format { get; private set; }
     // A 4x4 white texture (recreated after Engine.Reset).
     public static Texture2D whiteTexture => s_White ? s_White : (s_White = new Texture2D(4, 4) { name = "UnityWhite" });
-    public void Apply() { }
 }
 
 public static class ImageConversion {
@@ -79,7 +74,6 @@ public sealed class Sprite : Object {
     public float pixelsPerUnit { get; private set; }
     public Vector4 border { get; private set; }
 
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) {
         if (texture == null) { Debug.LogError("Sprite.Create: texture is null"); return null; }

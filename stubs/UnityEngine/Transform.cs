@@ -29,7 +29,6 @@ public class Transform : Component, IEnumerable {
     }
 
     public Transform parent { get => m_Parent; set => SetParent(value, true); }
-    public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
     public int childCount => m_Children.Count;
     public Transform GetChild(int index) {
         if (index < 0 || index >= m_Children.Count) throw new UnityException("Transform child out of bounds");
@@ -37,7 +36,6 @@ public class Transform : Component, IEnumerable {
     }
     public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
 
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays) {
         if (p == m_Parent) return;
         if (p != null && p.IsChildOf(this)) { Debug.LogError("Cannot parent a Transform to itself or a child of it."); return; }
@@ -71,7 +69,6 @@ public class Transform : Component, IEnumerable {
         return cur;
     }
 
-    public int GetSiblingIndex() => m_Parent != null ? m_Parent.m_Children.IndexOf(this) : Engine.RootIndex(m_GameObject);
     public void SetSiblingIndex(int index) {
         var list = m_Parent?.m_Children;
         if (list == null) { Engine.MoveRoot(m_GameObject, index); return; }
@@ -83,8 +80,6 @@ public class Transform : Component, IEnumerable {
 
     // ---- spatial
     public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
-    public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
-    public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
     public Vector3 position {
         get => m_Parent != null ? m_Parent.TransformPoint(m_LocalPosition) : m_LocalPosition;
         set => m_LocalPosition = m_Parent != null ? m_Parent.InverseTransformPoint(value) : value;

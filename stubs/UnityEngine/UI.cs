@@ -1,4 +1,4 @@
-// Plain stand-in of Unity's UnityEngine.UI (Graphic, Image, Selectable/Button, ScrollRect, masks,
+// Plain stand-in of Unity's UnityEngine.UI (Graphic, Image, Selectable/Button, ScrollRect, RectMask2D,
 // CanvasScaler, GraphicRaycaster) for building and running the plug-in off the game. Nothing is
 // drawn; components are plain data with working events. Hosts click with Button.Press().
 using System;
@@ -16,7 +16,6 @@ public abstract class Graphic : UIBehaviour {
     public virtual Color color { get => m_Color; set => m_Color = value; }
     public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
     public RectTransform rectTransform => transform as RectTransform;
-    public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
     public Canvas canvas => GetComponentInParent<Canvas>(true);
 }
 
@@ -30,7 +29,6 @@ public class Image : MaskableGraphic, ILayoutElement {
     public Sprite activeSprite => overrideSprite ? overrideSprite : sprite;
     public Type type { get; set; } = Type.Simple;
     public bool preserveAspect { get; set; }
-    public float fillAmount { get; set; } = 1f;
     float SpriteSize(int axis) {
         var s = activeSprite;
         if (!s) return 0f;
@@ -40,10 +38,8 @@ public class Image : MaskableGraphic, ILayoutElement {
     }
     public virtual float minWidth => 0f;
     public virtual float preferredWidth => SpriteSize(0);
-    public virtual float flexibleWidth => -1f;
     public virtual float minHeight => 0f;
     public virtual float preferredHeight => SpriteSize(1);
-    public virtual float flexibleHeight => -1f;
     public virtual int layoutPriority => 0;
 }
 
@@ -81,16 +77,11 @@ public class Selectable : UIBehaviour, ISelectHandler, IDeselectHandler {
         }
         return true;
     }
-    public virtual void Select() {
-        var es = EventSystem.current;
-        if (es == null || es.alreadySelecting) return;
-        es.SetSelectedGameObject(gameObject);
-    }
     public virtual void OnSelect(BaseEventData eventData) { }
     public virtual void OnDeselect(BaseEventData eventData) { }
 }
 
-public class Button : Selectable, IPointerClickHandler, ISubmitHandler {
+public class Button : Selectable {
     [Serializable] public class ButtonClickedEvent : UnityEvent { }
     [SerializeField] private ButtonClickedEvent m_OnClick = new();
     public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
@@ -102,11 +93,6 @@ public class Button : Selectable, IPointerClickHandler, ISubmitHandler {
         m_OnClick.Invoke();
         return true;
     }
-    public virtual void OnPointerClick(PointerEventData eventData) {
-        if (eventData != null && eventData.button != PointerEventData.InputButton.Left) return;
-        Press();
-    }
-    public virtual void OnSubmit(BaseEventData eventData) => Press();
 }
 
 // Scrolling moves content.anchoredPosition; positions are measured in the view's local space
@@ -129,7 +115,6 @@ public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDr
     public float scrollSensitivity { get; set; } = 1f;
     public Vector2 velocity { get; set; }
     public ScrollRectEvent onValueChanged { get; set; } = new();
-    public void StopMovement() => velocity = Vector2.zero;
     RectTransform View => viewport != null ? viewport : (RectTransform)transform;
 
     Rect Bounds(Vector2 delta) {
@@ -158,8 +143,6 @@ public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDr
     }
 
     public Vector2 normalizedPosition { get => new Vector2(Get(0), Get(1)); set { Set(value.x, 0); Set(value.y, 1); } }
-    public float horizontalNormalizedPosition { get => Get(0); set => Set(value, 0); }
-    public float verticalNormalizedPosition { get => Get(1); set => Set(value, 1); }
     float Get(int a) {
         if (content == null) return 0f;
         Rect v = View.rect, c = Bounds(Vector2.zero);
@@ -203,16 +186,12 @@ public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDr
 [RequireComponent(typeof(RectTransform))]
 public class RectMask2D : UIBehaviour { }
 
-[RequireComponent(typeof(RectTransform))]
-public class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } = true; }
-
 [RequireComponent(typeof(Canvas))]
 public class CanvasScaler : UIBehaviour {
     public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
     public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
     public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
     public float scaleFactor { get; set; } = 1f;
-    public float referencePixelsPerUnit { get; set; } = 100f;
     public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
     public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;
     public float matchWidthOrHeight { get; set; }
@@ -231,4 +210,4 @@ public class CanvasScaler : UIBehaviour {
 }
 
 [RequireComponent(typeof(Canvas))]
-public class GraphicRaycaster : BaseRaycaster { public bool ignoreReversedGraphics { get; set; } = true; }
+public class GraphicRaycaster : BaseRaycaster { }
