@@ -104,6 +104,34 @@ namespace Tests
             return g;
         }
 
+        /// <summary>A script from lines and arrays of lines.</summary>
+        public static string[] Script(params object[] parts)
+        {
+            return parts.SelectMany(p => p as string[] ?? new[] { (string)p }).ToArray();
+        }
+
+        /// <summary>Hosty hosts, Joey joins once the host's room is up; both run to the end.</summary>
+        public static (Game Host, Game Joey) Pair(string[] host, string[] joey, Action<Game> during = null)
+        {
+            int port = FreePort();
+            Game h = Start("--host " + port + " --name Hosty", host);
+            for (int i = 0; i < 400 && !h.Output.Contains("> "); i++) System.Threading.Thread.Sleep(50);
+            Game j = Start("--join " + port + " --name Joey", joey);
+            try
+            {
+                during?.Invoke(h);
+                j.Finish();
+                h.Finish();
+            }
+            catch
+            {
+                j.Dispose();
+                h.Dispose();
+                throw;
+            }
+            return (h, j);
+        }
+
         public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);

@@ -15,33 +15,6 @@ namespace Tests
     {
         private static readonly string[] Open = { "wait 0.5", "key LeftAlt+B", "wait 0.2" };
 
-        private static string[] Script(params object[] parts)
-        {
-            return parts.SelectMany(p => p as string[] ?? new[] { (string)p }).ToArray();
-        }
-
-        /// <summary>Hosty hosts, Joey joins once the host's room is up; both run to the end.</summary>
-        private static (Game Host, Game Joey) Pair(string[] host, string[] joey, System.Action<Game> during = null)
-        {
-            int port = Game.FreePort();
-            Game h = Game.Start("--host " + port + " --name Hosty", host);
-            for (int i = 0; i < 400 && !h.Output.Contains("> "); i++) Thread.Sleep(50);
-            Game j = Game.Start("--join " + port + " --name Joey", joey);
-            try
-            {
-                during?.Invoke(h);
-                j.Finish();
-                h.Finish();
-            }
-            catch
-            {
-                j.Dispose();
-                h.Dispose();
-                throw;
-            }
-            return (h, j);
-        }
-
         private static string PriceOf(List<string> screen, string name)
         {
             int i = screen.IndexOf(name);
@@ -57,9 +30,9 @@ namespace Tests
         [Fact]
         public void PersonalSettingsFlipConfigAndLabels()
         {
-            using Game g = Start("--phone", Script(Open, "click Settings", "wait 0.1", "screen",
+            using Game g = Game.Start("--phone", Game.Script(Open, "click Settings", "wait 0.1", "screen",
                 "click Pause button:", "click Coin popups:", "click Always landscape", "wait 0.1", "screen",
-                "key Escape", "wait 0.1", "pause", "wait 0.1", "screen", "unpause", "luggage", "wait 0.3", "screen", "quit"));
+                "key Escape", "wait 0.1", "pause", "wait 0.1", "screen", "unpause", "luggage", "wait 0.3", "screen", "quit")).Finish();
             Assert.Contains("[Always landscape (app): on]", g.Screen(1));
             var after = g.Screen(2);
             Assert.Contains("[Pause button: off]", after);
@@ -73,24 +46,17 @@ namespace Tests
             Assert.Equal(new[] { "PAUSED", "[Resume]", "[Settings]", "[Quit]" }, g.Screen(3));
             Assert.DoesNotContain(g.Screen(4), l => l.Contains("COINS FOUND"));
             // Without the phone the landscape row is not shown.
-            using Game plain = Game.Play(Script(Open, "click Settings", "wait 0.1", "screen", "quit"));
+            using Game plain = Game.Play(Game.Script(Open, "click Settings", "wait 0.1", "screen", "quit"));
             Assert.DoesNotContain(plain.Screen(), l => l.StartsWith("[Always landscape"));
-        }
-
-        private static Game Start(string args, string[] script)
-        {
-            Game g = Game.Start(args, script);
-            g.Finish();
-            return g;
         }
 
         [Fact]
         public void HostEditsPriceAndRemovesItemForEveryone()
         {
-            var (host, joey) = Pair(
-                Script("wait 4", "key LeftAlt+B", "wait 0.2", "click Edit", "click 30 coins", "type 30 44", "click OK",
+            var (host, joey) = Game.Pair(
+                Game.Script("wait 4", "key LeftAlt+B", "wait 0.2", "click Edit", "click 30 coins", "type 30 44", "click OK",
                     "click 8 coins", "type 8 99", "click Cancel", "click X 2", "click Done", "wait 0.2", "screen", "wait 3", "quit"),
-                Script("wait 6", "key LeftAlt+B", "wait 0.2", "screen", "quit"));
+                Game.Script("wait 6", "key LeftAlt+B", "wait 0.2", "screen", "quit"));
             using (host)
             using (joey)
             {
@@ -111,7 +77,7 @@ namespace Tests
         [Fact]
         public void HostAddsCatalogItemBackAtItsDefaultPrice()
         {
-            using Game g = Game.Play(Script(Open, "click Edit", "click 30 coins", "type 30 44", "click OK",
+            using Game g = Game.Play(Game.Script(Open, "click Edit", "click 30 coins", "type 30 44", "click OK",
                 "click X 1", "click X 5", "click X 5", "click Add item", "wait 0.1", "screen",
                 "click Back to store", "wait 0.1", "screen", "click Add item", "type Search catalog... back", "wait 0.3", "screen",
                 "click Backpack", "wait 0.1", "click Done", "wait 0.1", "screen", "quit"));
@@ -134,7 +100,7 @@ namespace Tests
         [Fact]
         public void HostSavesListsAndDeletesPresetsButNotTheDefault()
         {
-            using Game g = Game.Play(Script(Open, "click Settings", "wait 0.1", "type Preset name", "click Save", "wait 0.1", "screen",
+            using Game g = Game.Play(Game.Script(Open, "click Settings", "wait 0.1", "type Preset name", "click Save", "wait 0.1", "screen",
                 "type Preset name mine", "click Save", "click Load", "wait 0.1", "screen", "click Load",
                 "type Preset name Default", "click Delete", "wait 0.1", "screen",
                 "type Preset name mine", "click Delete", "click Load", "wait 0.1", "screen", "quit"));
@@ -157,13 +123,13 @@ namespace Tests
         public void LoadingPresetUpdatesStoreAndPlayersAndMissingOneChangesNothing()
         {
             bool removed = false;
-            var (host, joey) = Pair(
-                Script("wait 0.5", "key LeftAlt+B", "wait 0.2", "click Edit", "click X 2", "click X 1",
+            var (host, joey) = Game.Pair(
+                Game.Script("wait 0.5", "key LeftAlt+B", "wait 0.2", "click Edit", "click X 2", "click X 1",
                     "click Settings", "type Preset name few", "click Save", "type Preset name gone", "click Save",
                     "click Store", "click Add item", "click Backpack", "click Add item", "click Bandages", "click Done", "wait 3.5",
                     "click Settings", "click Load", "wait 1.2", "click gone", "wait 0.1", "screen", "click Store", "wait 0.1", "screen",
                     "wait 2", "click Settings", "click Load", "click few", "click Store", "wait 0.1", "screen", "wait 4", "quit"),
-                Script("wait 5.6", "key LeftAlt+B", "wait 0.2", "screen", "wait 4", "screen", "quit"),
+                Game.Script("wait 5.6", "key LeftAlt+B", "wait 0.2", "screen", "wait 4", "screen", "quit"),
                 h =>
                 {
                     // The picker lists "gone" (the joiner is synced by then, so nothing redraws it);
@@ -196,7 +162,7 @@ namespace Tests
         [Fact]
         public void HostCreatesActivatesAndDeletesWalletGroups()
         {
-            using Game g = Game.Play(Script(Open, "click Wallet", "click Groups & wallets", "click Create group", "wait 0.1",
+            using Game g = Game.Play(Game.Script(Open, "click Wallet", "click Groups & wallets", "click Create group", "wait 0.1",
                 "click Confirm", "wait 0.1", "screen", "type Group name Team A", "click Confirm", "click Done", "wait 0.1", "screen",
                 "click Groups & wallets", "click Create group", "type Group name Team B", "click Confirm", "wait 0.1", "screen",
                 "click Team A", "wait 0.1", "screen", "click X 2", "wait 0.5", "screen", "quit"));
@@ -224,7 +190,7 @@ namespace Tests
         [Fact]
         public void HostAdjustsWalletsWithLedgerAndToasts()
         {
-            using Game g = Game.Play(Script(Open, "click Wallet", "click Groups & wallets", "click +", "click +", "click –",
+            using Game g = Game.Play(Game.Script(Open, "click Wallet", "click Groups & wallets", "click +", "click +", "click –",
                 "type 10 25", "click Give all", "wait 0.2", "screen", "click Done", "wait 0.1", "screen",
                 "click Groups & wallets", "click X", "wait 0.2", "screen", "quit"));
             var tools = g.Screen(1);
@@ -243,10 +209,10 @@ namespace Tests
         [Fact]
         public void HostAddsLobbyPlayerToSavedGroup()
         {
-            var (host, joey) = Pair(
-                Script("wait 2.5", "key LeftAlt+B", "wait 0.2", "click Wallet", "click Groups & wallets", "click Create group",
+            var (host, joey) = Game.Pair(
+                Game.Script("wait 2.5", "key LeftAlt+B", "wait 0.2", "click Wallet", "click Groups & wallets", "click Create group",
                     "type Group name Team A", "click Confirm", "wait 3", "click Add to group 2", "wait 0.2", "screen", "wait 3", "quit"),
-                Script("wait 4", "key LeftAlt+B", "wait 0.2", "click Wallet", "wait 0.1", "screen", "wait 3", "screen", "quit"));
+                Game.Script("wait 4", "key LeftAlt+B", "wait 0.2", "click Wallet", "wait 0.1", "screen", "wait 3", "screen", "quit"));
             using (host)
             using (joey)
             {
@@ -264,7 +230,7 @@ namespace Tests
         [Fact]
         public void HostSettingsDriveLuggageCoinsAndAutoWallets()
         {
-            using Game g = Game.Play(Script(Open, "click Settings", "click Auto wallets:", "type 2 7", "type 8 3", "wait 0.1", "screen",
+            using Game g = Game.Play(Game.Script(Open, "click Settings", "click Auto wallets:", "type 2 7", "type 8 3", "wait 0.1", "screen",
                 "luggage", "wait 0.2", "luggage", "wait 0.3", "click Wallet", "click Groups & wallets", "click X", "wait 0.3", "screen", "quit"));
             Assert.Contains("[Auto wallets: off]", g.Screen(1));
             string cfg = g.File("BepInEx", "config", "telvedex.Summit_Supply_Shop.cfg");

@@ -39,6 +39,30 @@ namespace Tests
         }
 
         [Fact]
+        public void PlayerWhoBecomesHostMakesWalletsForTheLobby()
+        {
+            // Joey's own .cfg says 40 starting coins; Hosty's says nothing (0).
+            string dir = Game.NewDir();
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "telvedex.Summit_Supply_Shop.cfg"), "[Wallets]\nStartingCoins = 40\n");
+            int port = Game.FreePort();
+            using Game host = Game.StartLive("--host " + port + " --name Hosty");
+            host.Send("wait 0.1");
+            host.WaitFor("> wait 0.1");
+            using Game joey = Game.StartLive("--join " + port + " --name Joey", dir);
+            joey.Send("wait 0.1");
+            joey.WaitFor("> wait 0.1");
+            host.End("wait 1");
+            host.Finish();
+            joey.End("wait 0.5", "key LeftAlt+B", "wait 0.3", "click Wallet", "wait 0.2", "screen");
+            joey.Finish();
+            // Hosty quit: the room lives on with Joey as its master, and his shop became the host's.
+            var wallet = joey.Screen();
+            Assert.Contains("[Groups & wallets]", wallet);
+            Assert.Contains("[Joey 40 coins (you)]", wallet);
+        }
+
+        [Fact]
         public async Task JoinedPlayerGetsHostListingsBalancesHistoryOrHearsHostHasNoShop()
         {
             // A room whose master never answers: the player says Hello every 2 s for 12 s, then gives up.

@@ -33,12 +33,6 @@ namespace Tests
             return screen.Skip(screen.IndexOf("[Cart]")).ToList();
         }
 
-        private static void WaitFor(Game g, string text)
-        {
-            for (int i = 0; i < 300 && !g.Output.Contains(text); i++) Thread.Sleep(50);
-            Assert.Contains(text, g.Output);
-        }
-
         [Fact]
         public void OverlayBlocksInputFreesCursorAndRestoresAndSavesOnClose()
         {
@@ -107,7 +101,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(dir, "BepInEx", "SummitSupplyShop", "shop.sss"), "SSS1\nITEM 7|3|Marshmallow\nITEM 99|5|Ghost\n");
             using Game host = Game.StartIn(dir, "--host " + port + " --name Hosty",
                 new[] { "wait 2", "key LeftAlt+B", "wait 0.1" }.Concat(GiveAll(40)).Concat(new[] { "wait 5", "quit" }).ToArray());
-            WaitFor(host, "> wait 2");
+            host.WaitFor("> wait 2");
             using Game joey = Game.Start("--join " + port + " --name Joey", new[] { "wait 3", "key LeftAlt+B", "wait 0.2",
                 "click Add to cart 1", "click Add to cart 2" }.Concat(Enumerable.Repeat("click + 2", 8))
                 .Concat(new[] { "click Checkout", "wait 0.5", "screen", "inventory", "quit" }).ToArray());
@@ -157,7 +151,7 @@ namespace Tests
 
         private static RoomPeer JoinRaw(Game host, int port)
         {
-            WaitFor(host, "Loaded 11 items for the shop.");
+            host.WaitFor("Loaded 11 items for the shop.");
             var peer = new RoomPeer();
             Assert.True(peer.Join(port, "Raw", "user-raw"));
             return peer;

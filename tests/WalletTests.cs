@@ -13,32 +13,6 @@ namespace Tests
         private static readonly string[] OpenWallet = { "key LeftAlt+B", "wait 0.2", "click Wallet", "wait 0.1" };
         private static readonly string[] GiveAllTen = { "click Groups & wallets", "wait 0.1", "click Give all", "click Done" };
 
-        private static string[] Script(params object[] parts)
-        {
-            return parts.SelectMany(p => p as string[] ?? new[] { (string)p }).ToArray();
-        }
-
-        /// <summary>Hosty hosts, Joey joins once the host's room is up; both run to the end.</summary>
-        private static (Game Host, Game Joey) Pair(string[] host, string[] joey)
-        {
-            int port = Game.FreePort();
-            Game h = Game.Start("--host " + port + " --name Hosty", host);
-            for (int i = 0; i < 400 && !h.Output.Contains("> "); i++) Thread.Sleep(50);
-            Game j = Game.Start("--join " + port + " --name Joey", joey);
-            try
-            {
-                j.Finish();
-                h.Finish();
-            }
-            catch
-            {
-                j.Dispose();
-                h.Dispose();
-                throw;
-            }
-            return (h, j);
-        }
-
         private static int Found(string toast)
         {
             Match m = Regex.Match(toast, @"^\+(\d+) COINS FOUND$");
@@ -50,7 +24,7 @@ namespace Tests
         public void LuggagePaysCoinsOncePerLuggage()
         {
             // The opener's claim pays at once; the host's fallback 0.6 s later must not pay again.
-            using Game g = Game.Play(Script("wait 0.5", "luggage", "wait 0.1", "screen", "wait 0.8", OpenWallet, "screen", "quit"));
+            using Game g = Game.Play(Game.Script("wait 0.5", "luggage", "wait 0.1", "screen", "wait 0.8", OpenWallet, "screen", "quit"));
             int n = Found(Assert.Single(g.Screen(), l => l.Contains("COINS")));
             Assert.InRange(n, 2, 8);
             var wallet = g.Screen(2);
@@ -62,9 +36,9 @@ namespace Tests
         [Fact]
         public void SendCoinsWithAMessage()
         {
-            var (host, joey) = Pair(
-                Script("wait 2.5", OpenWallet, GiveAllTen, "wait 3.5", "screen", "quit"),
-                Script("wait 3.5", OpenWallet, "click Hosty", "type 0 4", "type Message thanks for the rope", "click Send", "wait 0.5", "screen", "wait 1", "quit"));
+            var (host, joey) = Game.Pair(
+                Game.Script("wait 2.5", OpenWallet, GiveAllTen, "wait 3.5", "screen", "quit"),
+                Game.Script("wait 3.5", OpenWallet, "click Hosty", "type 0 4", "type Message thanks for the rope", "click Send", "wait 0.5", "screen", "wait 1", "quit"));
             using (host)
             using (joey)
             {
@@ -83,10 +57,10 @@ namespace Tests
         [Fact]
         public void RequestCoinsThenAcceptAndDeny()
         {
-            var (host, joey) = Pair(
-                Script("wait 2.5", OpenWallet, GiveAllTen, "click Joey", "type 0 4", "type Message lunch", "click Request", "wait 0.3", "screen",
+            var (host, joey) = Game.Pair(
+                Game.Script("wait 2.5", OpenWallet, GiveAllTen, "click Joey", "type 0 4", "type Message lunch", "click Request", "wait 0.3", "screen",
                     "wait 3", "screen", "type 0 2", "click Request", "wait 2.5", "screen", "quit"),
-                Script("wait 3.5", OpenWallet, "screen", "click Accept", "wait 2.5", "click Deny", "wait 2", "quit"));
+                Game.Script("wait 3.5", OpenWallet, "screen", "click Accept", "wait 2.5", "click Deny", "wait 2", "quit"));
             using (host)
             using (joey)
             {
@@ -111,7 +85,7 @@ namespace Tests
         [Fact]
         public void WalletAndStoreListPurchasesNewestFirst()
         {
-            using Game g = Game.Play(Script("wait 0.5", "luggage", OpenWallet, "click Groups & wallets", "wait 0.1", "type 0 20", "click Give all",
+            using Game g = Game.Play(Game.Script("wait 0.5", "luggage", OpenWallet, "click Groups & wallets", "wait 0.1", "type 0 20", "click Give all",
                 "click Done", "click Store", "click Add to cart 10", "click Checkout", "wait 0.3", "click Purchases", "wait 0.1", "screen",
                 "click Wallet", "wait 0.1", "screen", "quit"));
             var store = g.Screen(1);
@@ -133,7 +107,7 @@ namespace Tests
             string dir = Game.NewDir();
             Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "telvedex.Summit_Supply_Shop.cfg"), "[Feedback]\nShowCoinPopups = false\n");
-            using Game off = Game.StartIn(dir, "", Script("wait 0.5", "luggage", "wait 0.1", OpenWallet, "screen", "quit")).Finish();
+            using Game off = Game.StartIn(dir, "", Game.Script("wait 0.5", "luggage", "wait 0.1", OpenWallet, "screen", "quit")).Finish();
             Assert.DoesNotContain(off.Screen(), l => l.Contains("COINS FOUND"));
             Assert.Contains(off.Screen(), l => l.StartsWith("Found ") && l.EndsWith(" coins in luggage"));
         }
@@ -142,14 +116,14 @@ namespace Tests
         public void WalletsFileIsReadBackOnTheNextStart()
         {
             string group = @"Crew|A\new\pay";
-            using Game first = Game.Play(Script("wait 0.5", OpenWallet, "click Groups & wallets", "wait 0.1", "click Create group",
+            using Game first = Game.Play(Game.Script("wait 0.5", OpenWallet, "click Groups & wallets", "wait 0.1", "click Create group",
                 "type Group name " + group, "click Confirm", "wait 0.1", "click Add to group", "type 0 15", "click Give all", "luggage", "wait 0.2", "screen", "quit"));
             int n = Found(first.Screen().First(l => l.EndsWith("FOUND")));
             string file = first.File("BepInEx", "SummitSupplyShop", "wallets.sss");
             Assert.Contains(@"|Crew\pA\\new\\pay" + "\n", file);
             Assert.Contains("|id:user-Player|Player|" + (15 + n) + "\n", file);
 
-            using Game second = Game.StartIn(first.Dir, "", Script("wait 0.5", OpenWallet, "screen", "click Groups & wallets", "wait 0.1", "screen", "quit")).Finish();
+            using Game second = Game.StartIn(first.Dir, "", Game.Script("wait 0.5", OpenWallet, "screen", "click Groups & wallets", "wait 0.1", "screen", "quit")).Finish();
             var wallet = second.Screen(1);
             Assert.Contains("[Player " + (15 + n) + " coins (you)]", wallet);
             Assert.Equal(new[] { "Found " + n + " coins in luggage", "Host added 15 coins" }, wallet.Skip(wallet.IndexOf("Purchases") + 1).Take(2));

@@ -18,7 +18,8 @@
 //   PhotonNetwork.Service()
 //       Dispatches everything received since the last call, on the caller's thread: player list
 //       changes (OnPlayerEnteredRoom / OnPlayerLeftRoom), events (OnEvent), RPCs (invoked on the
-//       view's behaviours), network instantiations, the master going away (OnLeftRoom). Call it
+//       view's behaviours), network instantiations, a master switch (OnPlayerLeftRoom(old master)
+//       then OnMasterClientSwitched(new master)), the room closing (OnLeftRoom). Call it
 //       once per frame. Raised events reach their receivers only here, this instance included.
 //   PhotonNetwork.Disconnect()
 //       Closes the sockets; InRoom false; destroys the objects this instance network-instantiated
@@ -39,8 +40,10 @@
 // every MonoBehaviour of the view's GameObject ([PunRPC] is accepted but not required).
 // All/AllBuffered RPCs, and MasterClient ones on the master, run locally at once; the others
 // (and *ViaServer) go through the relay. A player who leaves takes the objects it instantiated
-// (not room objects) with it on every instance. There is no master switch: when the master goes
-// away the room closes for everyone.
+// (not room objects) with it on every instance. When the master goes away (quit, Disconnect) the
+// room lives on, as on Photon's cloud: the remaining player with the lowest actor number becomes
+// master and takes over the relay on the same port (see Relay.cs); the room closes only when
+// no one can take over.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -302,6 +305,7 @@ namespace Photon.Pun
                 DestroySpawned(s => s.Creator == p.ActorNumber && !s.RoomObject);
                 Each<IInRoomCallbacks>(t => t.OnPlayerLeftRoom(p));
             };
+            peer.MasterClientSwitched += p => Each<IInRoomCallbacks>(t => t.OnMasterClientSwitched(p));
             peer.EventReceived += e => Each<IOnEventCallback>(t => t.OnEvent(e));
             peer.RpcReceived += OnRemoteRpc;
             peer.InstantiateReceived += OnRemoteInstantiate;

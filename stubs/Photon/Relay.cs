@@ -9,8 +9,12 @@
 //     buffered ones (instantiations, *Buffered RPCs) to replay to later joiners.
 //   * Background threads only read sockets, route on the master and queue; everything reaches
 //     the caller in Service(), on the caller's thread, in arrival order.
-//   * A joiner that goes away is removed from the list (everyone sees it leave); when the master
-//     goes away the joiners' rooms close (RoomClosed, InRoom false).
+//   * A joiner that goes away is removed from the list (everyone sees it leave). When the master
+//     goes away (its socket closes), the remaining player with the lowest actor number becomes
+//     master: it listens on the same port and the others reconnect to it keeping their actor
+//     numbers; everyone sees the old master leave, then the master switch. Buffered operations are
+//     dropped then (later joiners get only those buffered after the switch). A player that does
+//     not reconnect within 6 s is removed; when no one takes over, the room closes (RoomClosed).
 // Frames are a 4-byte little-endian length and a Codec value (an object[] whose first item is
 // the frame kind).
 //
@@ -73,10 +77,10 @@ namespace Photon.Realtime
         readonly List<KeyValuePair<int, byte[]>> _buffer = new List<KeyValuePair<int, byte[]>>();
         readonly ManualResetEventSlim _welcomed = new ManualResetEventSlim(false);
         volatile bool _closed;
-        volatile object[] _welcome;
-        int _nextActor = MasterActor + 1;
+        volatile object[] _welcome, _players;   // a joiner's welcome and latest player list
+        int _master = MasterActor, _nextActor = MasterActor + 1;
         TcpListener _listener;
-        Link _toMaster;
+        volatile Link _toMaster;
 
         // Caller-thread state.
         bool _started;
@@ -95,7 +99,9 @@ namespace Photon.Realtime
         public event Action<InstantiateCall> InstantiateReceived;
         public event Action<Player> PlayerEntered;
         public event Action<Player> PlayerLeft;
-        /// <summary>Raised on a joiner when the master went away (the room is gone).</summary>
+        /// <summary>Raised after PlayerLeft(old master) when another player became master.</summary>
+        public event Action<Player> MasterClientSwitched;
+        /// <summary>Raised on a joiner when the master went away and no one took over (the room is gone).</summary>
         public event Action RoomClosed;
 
         public bool InRoom { get; private set; }
@@ -150,7 +156,7 @@ namespace Photon.Realtime
             }
             _toMaster = new Link(client);
             StartThread(() => JoinerReadLoop(_toMaster), "Photon stand-in link " + port);
-            _toMaster.Send(Codec.Encode(new object[] { KHello, nickName ?? string.Empty, userId }));
+            _toMaster.Send(Codec.Encode(new object[] { KHello, nickName ?? string.Empty, userId, 0 }));
             int left = Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds);
             object[] welcome = _welcomed.Wait(left) ? _welcome : null;
             if (welcome == null)
@@ -221,7 +227,7 @@ namespace Photon.Realtime
             }
         }
 
-        /// <summary>Leaves: closes the listener and sockets. Joiners of a closing master see their room close.</summary>
+        /// <summary>Leaves: closes the listener and sockets. When the master leaves, another player takes over.</summary>
         public void Close()
         {
             Link[] links;
@@ -294,8 +300,9 @@ namespace Photon.Realtime
             var f = new object[6 + body.Length];
             f[0] = KOp; f[1] = op; f[2] = LocalActor; f[3] = (byte)group; f[4] = targets; f[5] = buffered;
             Array.Copy(body, 0, f, 6, body.Length);
-            if (_toMaster != null)
-                _toMaster.Send(Codec.Encode(f));   // encoding throws here, on the caller, for an unknown type
+            Link master = _toMaster;
+            if (master != null)
+                master.Send(Codec.Encode(f));   // encoding throws here, on the caller, for an unknown type
             else
                 lock (_sync) Route(f);
         }
@@ -311,14 +318,14 @@ namespace Photon.Realtime
             IEnumerable<int> to = f[4] as int[];
             if (to == null)
             {
-                if (group == ReceiverGroup.MasterClient) to = new[] { MasterActor };
+                if (group == ReceiverGroup.MasterClient) to = new[] { _master };
                 else if (group == ReceiverGroup.All) to = _roster.Keys.ToArray();
                 else to = _roster.Keys.Where(a => a != sender).ToArray();
             }
             foreach (int actor in to.Distinct())
             {
                 Link link;
-                if (actor == MasterActor)
+                if (actor == _master)
                     _inbox.Enqueue((object[])Codec.Decode(data));
                 else if (_links.TryGetValue(actor, out link))
                     link.Send(data);
@@ -336,7 +343,7 @@ namespace Photon.Realtime
             int[] actors = _roster.Keys.ToArray();
             return new object[]
             {
-                KPlayers, MasterActor, actors,
+                KPlayers, _master, actors,
                 actors.Select(a => _roster[a][0]).ToArray(),
                 actors.Select(a => _roster[a][1]).ToArray()
             };
@@ -376,7 +383,8 @@ namespace Photon.Realtime
                 {
                     if (_closed)
                         return;
-                    actor = _nextActor++;
+                    int again = (int)hello[3];   // a joiner reconnecting after a master switch
+                    actor = again != 0 && again != _master && _roster.ContainsKey(again) && !_links.ContainsKey(again) ? again : _nextActor++;
                     _roster[actor] = new[] { hello[1] as string ?? string.Empty, hello[2] as string };
                     link.Send(Codec.Encode(new object[] { KWelcome, actor, PlayersFrame() }));
                     foreach (KeyValuePair<int, byte[]> b in _buffer) link.Send(b.Value);
@@ -416,29 +424,108 @@ namespace Photon.Realtime
 
         void JoinerReadLoop(Link link)
         {
-            try
+            while (link != null)
             {
-                while (true)
+                try
                 {
-                    object[] f = link.Read();
-                    if (f == null)
-                        break;
-                    if (f[0] is byte && (byte)f[0] == KWelcome)
+                    while (true)
                     {
-                        _welcome = f;
-                        _welcomed.Set();
+                        object[] f = link.Read();
+                        if (f == null)
+                            break;
+                        if (f[0] is byte && (byte)f[0] == KWelcome)
+                        {
+                            _players = (object[])f[2];
+                            _welcome = f;
+                            _welcomed.Set();
+                        }
+                        else
+                        {
+                            if (f[0] is byte && (byte)f[0] == KPlayers)
+                                _players = f;
+                            _inbox.Enqueue(f);
+                        }
                     }
-                    else
-                        _inbox.Enqueue(f);
                 }
-            }
-            catch (Exception) { }
-            finally
-            {
+                catch (Exception) { }
                 link.Close();
                 _welcomed.Set();
-                if (!_closed)
-                    _inbox.Enqueue(new object[] { KClosed });
+                link = _closed || _welcome == null ? null : SwitchMaster();
+            }
+            if (!_closed && _toMaster != null)
+                _inbox.Enqueue(new object[] { KClosed });
+        }
+
+        // Joiner, on its reader thread, when the master's socket closed: the lowest remaining actor
+        // listens on the port as master (_toMaster null then); the others reconnect to it as the
+        // same actors. Returns the new link to the master, or null (master now, or the room is gone).
+        Link SwitchMaster()
+        {
+            object[] pf = _players;
+            int me = (int)_welcome[1], old = (int)pf[1];
+            int[] actors = (int[])pf[2];
+            string[] nicks = (string[])pf[3], ids = (string[])pf[4];
+            int next = actors.Where(a => a != old).Min();
+            int i = Array.IndexOf(actors, me);
+            for (DateTime until = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < until && !_closed; Thread.Sleep(50))
+            {
+                TcpClient client = null;
+                try
+                {
+                    if (next == me)
+                    {
+                        var listener = new TcpListener(IPAddress.Loopback, Port);
+                        listener.Start();
+                        lock (_sync)
+                        {
+                            _listener = listener;
+                            if (_closed)
+                            {
+                                listener.Stop();
+                                break;
+                            }
+                            _master = me;
+                            _nextActor = actors.Max() + 1;
+                            for (int k = 0; k < actors.Length; k++)
+                                if (actors[k] != old)
+                                    _roster[actors[k]] = new[] { nicks[k], ids[k] };
+                            _toMaster = null;
+                            _inbox.Enqueue(PlayersFrame());
+                        }
+                        StartThread(AcceptLoop, "Photon stand-in accept " + Port);
+                        StartThread(DropMissing, "Photon stand-in switch " + Port);
+                        return null;
+                    }
+                    client = new TcpClient(AddressFamily.InterNetwork) { NoDelay = true };
+                    client.Connect(IPAddress.Loopback, Port);
+                    var link = new Link(client);
+                    link.Send(Codec.Encode(new object[] { KHello, nicks[i], ids[i], me }));
+                    object[] w = link.Read();
+                    if (w == null || (byte)w[0] != KWelcome || (int)w[1] != me)
+                    {
+                        link.Close();
+                        break;
+                    }
+                    _toMaster = link;
+                    _inbox.Enqueue(_players = (object[])w[2]);
+                    return link;
+                }
+                catch (Exception) { client?.Close(); }
+            }
+            return null;
+        }
+
+        // New master: players that did not reconnect after the switch have left.
+        void DropMissing()
+        {
+            Thread.Sleep(6000);
+            lock (_sync)
+            {
+                if (_closed || _roster.Keys.All(a => a == _master || _links.ContainsKey(a)))
+                    return;
+                foreach (int a in _roster.Keys.Where(a => a != _master && !_links.ContainsKey(a)).ToList())
+                    _roster.Remove(a);
+                PublishPlayers();
             }
         }
 
@@ -483,6 +570,7 @@ namespace Photon.Realtime
         {
             if (Room == null)
                 return;
+            int oldMaster = Room.MasterClientId;
             Room.MasterClientId = (int)f[1];
             int[] actors = (int[])f[2];
             string[] nicks = (string[])f[3], ids = (string[])f[4];
@@ -503,6 +591,8 @@ namespace Photon.Realtime
                 if (Collect) LeftPlayers.Add(p);
                 PlayerLeft?.Invoke(p);
             }
+            if (Room.MasterClientId != oldMaster)
+                MasterClientSwitched?.Invoke(Room.GetPlayer(Room.MasterClientId));
             foreach (Player p in come)
             {
                 if (Collect) Entered.Add(p);
