@@ -69,7 +69,8 @@ namespace Example
             }) { IsBackground = true }.Start();
 
             var clock = Stopwatch.StartNew();
-            double waitUntil = 0;
+            // The game loads for half a second (its item database arrives) before it takes input.
+            double waitUntil = 0.5;
             long frames = 0;
             while (!QuitRequested)
             {
