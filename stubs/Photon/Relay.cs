@@ -20,8 +20,8 @@
 //
 // PhotonNetwork uses one RoomPeer internally. Tests can make their own to play "the other
 // player" in the same process: new RoomPeer(), Host(port)/Join(port), RaiseEvent/Rpc/Instantiate
-// as that actor, Service() each frame, then read Events/Rpcs/Instantiates/Entered/LeftPlayers
-// (or subscribe to the C# events), Close() at the end. A RoomPeer serves one room; make a new one
+// as that actor, Service() each frame, then read Events (or subscribe to
+// the C# events), Close() at the end. A RoomPeer serves one room; make a new one
 // for the next.
 using System;
 using System.Buffers.Binary;
@@ -44,7 +44,6 @@ namespace Photon.Realtime
         public string MethodName;
         public object[] Parameters;
         public int Sender;
-        public override string ToString() => "RPC " + MethodName + " on view " + ViewID + " from #" + Sender;
     }
 
     /// <summary>A network instantiation as received by a RoomPeer. Views get ViewID, ViewID+1, ...</summary>
@@ -57,7 +56,6 @@ namespace Photon.Realtime
         public Quaternion Rotation;
         public bool IsRoomObject;
         public int Sender;
-        public override string ToString() => "Instantiate '" + PrefabName + "' view " + ViewID + " from #" + Sender;
     }
 
     public sealed class RoomPeer
@@ -86,13 +84,9 @@ namespace Photon.Realtime
         bool _started;
         int _viewCounter;
 
-        /// <summary>When true (the default), Service() also appends what it dispatches to the lists below.</summary>
+        /// <summary>When true (the default), Service() also keeps the events it dispatches in Events.</summary>
         public bool Collect = true;
         public readonly List<EventData> Events = new List<EventData>();
-        public readonly List<RpcCall> Rpcs = new List<RpcCall>();
-        public readonly List<InstantiateCall> Instantiates = new List<InstantiateCall>();
-        public readonly List<Player> Entered = new List<Player>();
-        public readonly List<Player> LeftPlayers = new List<Player>();
 
         public event Action<EventData> EventReceived;
         public event Action<RpcCall> RpcReceived;
@@ -105,7 +99,6 @@ namespace Photon.Realtime
         public event Action RoomClosed;
 
         public bool InRoom { get; private set; }
-        public bool IsOffline { get; private set; }
         public Room Room { get; private set; }
         public Player LocalPlayer { get; private set; }
         public int LocalActor => LocalPlayer != null ? LocalPlayer.ActorNumber : -1;
@@ -118,7 +111,6 @@ namespace Photon.Realtime
         public void StartOffline(string nickName, string userId = null)
         {
             Begin();
-            IsOffline = true;
             OpenAsMaster("offline room", nickName, userId);
         }
 
@@ -549,7 +541,6 @@ namespace Photon.Realtime
                             break;
                         case OpRpc:
                             var r = new RpcCall { ViewID = (int)f[6], MethodName = (string)f[7], Parameters = (object[])f[8], Sender = sender };
-                            if (Collect) Rpcs.Add(r);
                             RpcReceived?.Invoke(r);
                             break;
                         case OpInstantiate:
@@ -558,7 +549,6 @@ namespace Photon.Realtime
                                 PrefabName = (string)f[6], ViewID = (int)f[7], OwnerActorNr = (int)f[8],
                                 Position = (Vector3)f[9], Rotation = (Quaternion)f[10], IsRoomObject = (bool)f[11], Sender = sender
                             };
-                            if (Collect) Instantiates.Add(c);
                             InstantiateReceived?.Invoke(c);
                             break;
                     }
@@ -587,17 +577,11 @@ namespace Photon.Realtime
                 come.Add(p);
             }
             foreach (Player p in gone)
-            {
-                if (Collect) LeftPlayers.Add(p);
                 PlayerLeft?.Invoke(p);
-            }
             if (Room.MasterClientId != oldMaster)
                 MasterClientSwitched?.Invoke(Room.GetPlayer(Room.MasterClientId));
             foreach (Player p in come)
-            {
-                if (Collect) Entered.Add(p);
                 PlayerEntered?.Invoke(p);
-            }
         }
 
         sealed class Link
