@@ -104,6 +104,15 @@ namespace Tests
             return g;
         }
 
+        /// <summary>A fresh game folder whose plug-in .cfg already holds these lines.</summary>
+        public static string NewDirWithConfig(string cfg)
+        {
+            string dir = NewDir();
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            System.IO.File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "telvedex.Summit_Supply_Shop.cfg"), cfg);
+            return dir;
+        }
+
         /// <summary>A script from lines and arrays of lines.</summary>
         public static string[] Script(params object[] parts)
         {

@@ -15,9 +15,7 @@ namespace Tests
         public void LobbyPlayersGetWalletsWithStartingCoinsSentToAll()
         {
             // StartingCoins written in the .cfg before the plug-in binds it.
-            string dir = Game.NewDir();
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "telvedex.Summit_Supply_Shop.cfg"), "[Wallets]\nStartingCoins = 25\n");
+            string dir = Game.NewDirWithConfig("[Wallets]\nStartingCoins = 25\n");
             int port = Game.FreePort();
             using Game host = Game.StartLive("--host " + port + " --name Hosty", dir);
             host.Send("wait 0.1");
@@ -42,9 +40,7 @@ namespace Tests
         public void PlayerWhoBecomesHostMakesWalletsForTheLobby()
         {
             // Joey's own .cfg says 40 starting coins; Hosty's says nothing (0).
-            string dir = Game.NewDir();
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "telvedex.Summit_Supply_Shop.cfg"), "[Wallets]\nStartingCoins = 40\n");
+            string dir = Game.NewDirWithConfig("[Wallets]\nStartingCoins = 40\n");
             int port = Game.FreePort();
             using Game host = Game.StartLive("--host " + port + " --name Hosty");
             host.Send("wait 0.1");

@@ -104,9 +104,7 @@ namespace Tests
             using Game g = Game.Play("wait 0.5", "luggage", "luggage", "luggage", "luggage", "wait 0.1", "screen", "quit");
             Assert.Equal(3, g.Screen().Count(l => l.EndsWith(" COINS FOUND")));
 
-            string dir = Game.NewDir();
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "telvedex.Summit_Supply_Shop.cfg"), "[Feedback]\nShowCoinPopups = false\n");
+            string dir = Game.NewDirWithConfig("[Feedback]\nShowCoinPopups = false\n");
             using Game off = Game.StartIn(dir, "", Game.Script("wait 0.5", "luggage", "wait 0.1", OpenWallet, "screen", "quit")).Finish();
             Assert.DoesNotContain(off.Screen(), l => l.Contains("COINS FOUND"));
             Assert.Contains(off.Screen(), l => l.StartsWith("Found ") && l.EndsWith(" coins in luggage"));
