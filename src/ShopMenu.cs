@@ -248,7 +248,7 @@ namespace Summit_Supply_Shop
         /// </summary>
         internal static void InjectPauseButton(PauseMenuMainPage page)
         {
-            if (page == null || !Plugin.GetShowPauseMenuButton()) return;
+            if (page == null) return;
             try
             {
                 Button donor = ShopUi.GetPauseMenuDonor(page);

@@ -578,6 +578,7 @@ namespace Summit_Supply_Shop
                 return;
             }
             Instance.RunHostWork(AutoBindRoom);
+            Instance.PushHistory();
         }
 
         private void OnWalletChanged()
@@ -1388,7 +1389,7 @@ namespace Summit_Supply_Shop
             for (int i = 0; i < Peers.Count; i++)
             {
                 PeerWalletView peer = Peers[i];
-                if (peer.Actor != actor || !peer.Bound || string.IsNullOrEmpty(peer.WalletId))
+                if (peer.Actor != actor)
                 {
                     continue;
                 }

@@ -30,7 +30,7 @@ namespace Tests
         [Fact]
         public void PersonalSettingsFlipConfigAndLabels()
         {
-            using Game g = Game.Start("--phone", Game.Script(Open, "click Settings", "wait 0.1", "screen",
+            using Game g = Game.Start("--phone", Game.Script("wait 0.5", "pause", "wait 0.1", "unpause", Open, "click Settings", "wait 0.1", "screen",
                 "click Pause button:", "click Coin popups:", "click Always landscape", "wait 0.1", "screen",
                 "key Escape", "wait 0.1", "pause", "wait 0.1", "screen", "unpause", "luggage", "wait 0.3", "screen", "quit")).Finish();
             Assert.Contains("[Always landscape (app): on]", g.Screen(1));
@@ -42,7 +42,7 @@ namespace Tests
             Assert.Contains("ShowPauseMenuButton = False", cfg);
             Assert.Contains("ShowCoinPopups = False", cfg);
             Assert.Contains("AlwaysOpenLandscape = False", cfg);
-            // The pause menu loses its shop button, and found coins show no pop-up.
+            // The pause menu loses the shop button it showed before, and found coins show no pop-up.
             Assert.Equal(new[] { "PAUSED", "[Resume]", "[Settings]", "[Quit]" }, g.Screen(3));
             Assert.DoesNotContain(g.Screen(4), l => l.Contains("COINS FOUND"));
             // Without the phone the landscape row is not shown.
@@ -204,6 +204,43 @@ namespace Tests
             // X deletes the wallet; auto wallets give the host a fresh one at StartingCoins.
             var fresh = g.Screen(3);
             Assert.Equal("0", fresh[fresh.IndexOf("Player  (you)") + 1]);
+        }
+
+        /// <summary>Issue 10: after the host deletes a joined player's wallet or switches group, the player's lists follow.</summary>
+        [Fact]
+        public void JoinedPlayerListsFollowHisWalletAfterDeleteAndGroupSwitch()
+        {
+            int port = Game.FreePort();
+            using Game host = Game.StartLive("--host " + port + " --name Hosty");
+            host.Send("wait 0.1");
+            host.WaitFor("> wait 0.1");
+            using Game joey = Game.StartLive("--join " + port + " --name Joey");
+            joey.Send("wait 0.1");
+            joey.WaitFor("> wait 0.1");
+            host.Send("wait 2.5", "key LeftAlt+B", "wait 0.2", "click Wallet", "click Groups & wallets", "click Give all", "wait 1");
+            host.WaitFor("> wait 1");
+            joey.Send("key LeftAlt+B", "wait 0.2", "click Wallet", "wait 0.2", "screen");
+            joey.WaitFor("> screen");
+            host.Send("click Create group", "type Group name Team A", "click Confirm", "wait 1");
+            host.WaitFor("> wait 1", 2);
+            joey.Send("wait 0.2", "screen");
+            joey.WaitFor("> screen", 2);
+            host.Send("click This session (resets)", "click X 3", "wait 1");
+            host.WaitFor("> wait 1", 3);
+            joey.End("wait 0.2", "screen");
+            joey.Finish();
+            host.End();
+            host.Finish();
+            Assert.Contains("Host added 10 coins", joey.Screen(1));
+            // A saved group has no wallet for Joey, and his lists are emptied.
+            var none = joey.Screen(2);
+            Assert.Contains("[Joey no wallet (you)]", none);
+            Assert.Contains("No purchases yet.", none);
+            // Back in the session group, X on his wallet: auto wallets give him a fresh one, with no
+            // lines of the deleted wallet.
+            var fresh = joey.Screen(3);
+            Assert.Contains("[Joey 0 coins (you)]", fresh);
+            Assert.Contains("No purchases yet.", fresh);
         }
 
         [Fact]
