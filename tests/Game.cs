@@ -51,6 +51,22 @@ namespace Tests
             return new Game(dir ?? NewDir(), args, null);
         }
 
+        /// <summary>Waits until this live process reads its commands, so what is started or sent next finds it in its room.</summary>
+        public Game Running()
+        {
+            try
+            {
+                Send("wait 0.1");
+                WaitFor("> wait 0.1");
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
+            return this;
+        }
+
         public void Send(params string[] lines)
         {
             foreach (string line in lines) _process.StandardInput.WriteLine(line);

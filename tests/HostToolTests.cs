@@ -211,12 +211,8 @@ namespace Tests
         public void JoinedPlayerListsFollowHisWalletAfterDeleteAndGroupSwitch()
         {
             int port = Game.FreePort();
-            using Game host = Game.StartLive("--host " + port + " --name Hosty");
-            host.Send("wait 0.1");
-            host.WaitFor("> wait 0.1");
-            using Game joey = Game.StartLive("--join " + port + " --name Joey");
-            joey.Send("wait 0.1");
-            joey.WaitFor("> wait 0.1");
+            using Game host = Game.StartLive("--host " + port + " --name Hosty").Running();
+            using Game joey = Game.StartLive("--join " + port + " --name Joey").Running();
             host.Send("wait 2.5", "key LeftAlt+B", "wait 0.2", "click Wallet", "click Groups & wallets", "click Give all", "wait 1");
             host.WaitFor("> wait 1");
             joey.Send("key LeftAlt+B", "wait 0.2", "click Wallet", "wait 0.2", "screen");

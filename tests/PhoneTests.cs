@@ -9,9 +9,7 @@ namespace Tests
         public void ShopRunsAsPhoneAppWithRotateBackAndNotices()
         {
             int port = Game.FreePort();
-            using Game host = Game.StartLive("--host " + port + " --name Hosty");
-            host.Send("wait 0.1");
-            host.WaitFor("> wait 0.1");
+            using Game host = Game.StartLive("--host " + port + " --name Hosty").Running();
             using Game joey = Game.StartLive("--join " + port + " --name Joey --phone");
             joey.Send("wait 0.5", "key LeftAlt+B", "wait 0.3", "screen", "key LeftAlt+B", "phone install Summit Supply Shop", "wait 2");
             joey.WaitFor("> wait 2");

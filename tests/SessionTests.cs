@@ -17,12 +17,8 @@ namespace Tests
             // StartingCoins written in the .cfg before the plug-in binds it.
             string dir = Game.NewDirWithConfig("[Wallets]\nStartingCoins = 25\n");
             int port = Game.FreePort();
-            using Game host = Game.StartLive("--host " + port + " --name Hosty", dir);
-            host.Send("wait 0.1");
-            host.WaitFor("> wait 0.1");
-            using Game joey = Game.StartLive("--join " + port + " --name Joey");
-            joey.Send("wait 0.1");
-            joey.WaitFor("> wait 0.1");
+            using Game host = Game.StartLive("--host " + port + " --name Hosty", dir).Running();
+            using Game joey = Game.StartLive("--join " + port + " --name Joey").Running();
             joey.End("wait 2.5", "key LeftAlt+B", "wait 0.3", "click Wallet", "wait 0.2", "screen");
             host.Send("wait 0.5", "key LeftAlt+B", "wait 0.3", "click Wallet", "wait 0.2", "screen");
             joey.Finish();
@@ -42,12 +38,8 @@ namespace Tests
             // Joey's own .cfg says 40 starting coins; Hosty's says nothing (0).
             string dir = Game.NewDirWithConfig("[Wallets]\nStartingCoins = 40\n");
             int port = Game.FreePort();
-            using Game host = Game.StartLive("--host " + port + " --name Hosty");
-            host.Send("wait 0.1");
-            host.WaitFor("> wait 0.1");
-            using Game joey = Game.StartLive("--join " + port + " --name Joey", dir);
-            joey.Send("wait 0.1");
-            joey.WaitFor("> wait 0.1");
+            using Game host = Game.StartLive("--host " + port + " --name Hosty").Running();
+            using Game joey = Game.StartLive("--join " + port + " --name Joey", dir).Running();
             host.End("wait 1");
             host.Finish();
             joey.End("wait 0.5", "key LeftAlt+B", "wait 0.3", "click Wallet", "wait 0.2", "screen");
@@ -72,9 +64,7 @@ namespace Tests
             using Game host = Game.StartLive("--host " + port + " --name Hosty");
             host.Send("wait 0.5", "key LeftAlt+B", "wait 0.3", "click Edit", "click 12 coins", "type 12 20", "click OK", "click Done", "wait 0.1");
             host.WaitFor("> wait 0.1");
-            using Game joey = Game.StartLive("--join " + port + " --name Joey");
-            joey.Send("wait 0.1");
-            joey.WaitFor("> wait 0.1");
+            using Game joey = Game.StartLive("--join " + port + " --name Joey").Running();
             host.Send("wait 0.5", "click Wallet", "click Groups & wallets", "click Give all");
             host.WaitFor("> click Give all");
             joey.End("wait 2.5", "key LeftAlt+B", "wait 0.3", "screen", "click Wallet", "wait 0.2", "screen");
