@@ -225,7 +225,7 @@ namespace Summit_Supply_Shop
         // The item is instantiated as a pickup beside the player.
         static bool TryDropNear(Character character, Item prefab)
         {
-            if (prefab == null || prefab.gameObject == null)
+            if (character == null || prefab == null || prefab.gameObject == null)
                 return false;
 
             string prefabName = PrefabObjectName(prefab);

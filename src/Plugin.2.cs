@@ -88,6 +88,7 @@ namespace Summit_Supply_Shop
         }
 
         private static bool _loaded;
+        private static bool _loadFailed;
 
         public static void EnsureLoaded()
         {
@@ -548,12 +549,16 @@ namespace Summit_Supply_Shop
             }
             catch (Exception ex)
             {
+                // The file is kept as it is: nothing is saved over it after a failed load.
+                _loadFailed = true;
                 Plugin.LogError("Failed to load wallets: " + ex.Message);
             }
         }
 
         public static void SaveNow()
         {
+            if (_loadFailed)
+                return;
             try
             {
                 string path = FilePath;

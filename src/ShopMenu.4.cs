@@ -376,8 +376,11 @@ namespace Summit_Supply_Shop {
         private void UnpackWalletMobile() {
             if (_walletMobile != null) _walletMobile.SetActive(false);
             if (_walletHome != null) _walletHome.SetActive(true);
-            // The send row keeps the vertical axis and 96 height that PackWalletMobile gave it.
-            // Nothing here switches it back to a horizontal row.
+            // The send row goes back to the wide builder's 40-high horizontal row.
+            if (_walletSendRow != null) {
+                ShopUi.SetRowAxis(_walletSendRow, true, 8f);
+                ShopUi.MakeNonCollapsing(_walletSendRow, 40f);
+            }
             RestoreDesktopSection(_walletPeopleCol, _walletHome);
             RestoreDesktopSection(_walletMainCol, _walletHome);
             RestoreDesktopSection(_walletBuyCol, _walletHome);

@@ -533,6 +533,11 @@ namespace Summit_Supply_Shop
                 if ((i & 15) == 15)
                 {
                     yield return null;
+                    // A RebuildStore while this waited has filled the store already.
+                    if (_storeBuilt)
+                    {
+                        yield break;
+                    }
                 }
             }
 

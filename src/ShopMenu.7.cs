@@ -300,9 +300,9 @@ namespace Summit_Supply_Shop
                 ShopListing l;
                 if (ShopCatalog.TryGet(kvp.Key, out l))
                 {
-                    // Items missing from the shop catalog add nothing to the total. The product is
-                    // plain int, so a huge price times quantity can wrap.
-                    total += l.Price * kvp.Value;
+                    // Items missing from the shop catalog add nothing to the total. A total past
+                    // int range stays at int.MaxValue, so it never wraps to an affordable one.
+                    total = (int)Math.Min(int.MaxValue, total + (long)l.Price * kvp.Value);
                 }
             }
             return total;

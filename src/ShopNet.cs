@@ -1071,7 +1071,7 @@ namespace Summit_Supply_Shop
                     return;
                 }
                 long lineTotal = (long)listing.Price * q;
-                if (lineTotal > int.MaxValue)
+                if (lineTotal > int.MaxValue - total)
                 {
                     return;
                 }

@@ -122,7 +122,6 @@ namespace Summit_Supply_Shop
             var tmp = go.AddComponent<TextMeshProUGUI>();
             tmp.text = text ?? string.Empty;
             tmp.fontSize = fontSize;
-            tmp.fontStyle = style;
             tmp.alignment = align;
             tmp.color = Cream;
             // Labels don't take raycasts, so clicks pass through to the button or panel
@@ -132,6 +131,8 @@ namespace Summit_Supply_Shop
             tmp.overflowMode = TextOverflowModes.Overflow;
             tmp.maskable = true;
             ApplyFont(tmp);
+            // After ApplyFont, which resets the style to Normal, so the requested style is kept.
+            tmp.fontStyle = style;
             return tmp;
         }
 

@@ -89,16 +89,31 @@ namespace Tests
             Assert.Equal(new[] { "0 coins", "Cart (2)", "Total: 24  ·  need 24 more", "[Checkout] (disabled)" }, Side(g.Screen(6)).Skip(7).Take(4));
             Assert.Equal(new[] { "[Cart]", "[Purchases]", "Your cart is empty.", "0 coins", "Cart", "Total: 0 coins",
                 "[Checkout] (disabled)", "[Clear]", "[Close]" }, Side(g.Screen(7)));
+
+            // A total past int range does not wrap to an affordable one.
+            using Game huge = Game.StartIn(DirWithShop(Huge), "", "wait 0.5", "key LeftAlt+B", "wait 0.1",
+                "click Add to cart 1", "click Add to cart 2", "click Add to cart 3", "wait 0.1", "screen", "quit").Finish();
+            Assert.Equal(new[] { "Total: 2147483647  ·  need 2147483647 more", "[Checkout] (disabled)" }, Side(huge.Screen()).Skip(19).Take(2));
+        }
+
+        /// <summary>Rope, Bandages and Torch at 2147483647, 2147483647 and 2 coins: 2^32 together.</summary>
+        private const string Huge = "ITEM 1|2147483647|Rope\nITEM 2|2147483647|Bandages\nITEM 3|2|Torch\n";
+
+        /// <summary>A fresh game folder whose shop.sss lists these ITEM lines.</summary>
+        private static string DirWithShop(string items)
+        {
+            string dir = Game.NewDir();
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "SummitSupplyShop"));
+            File.WriteAllText(Path.Combine(dir, "BepInEx", "SummitSupplyShop", "shop.sss"), "SSS1\n" + items);
+            return dir;
         }
 
         [Fact]
         public void JoinedPlayersCheckoutFillsPocketsThenBagThenHandsAndRefundsTheUndelivered()
         {
             int port = Game.FreePort();
-            string dir = Game.NewDir();
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "SummitSupplyShop"));
             // Ghost is listed but not in the game's item database, so it cannot be delivered.
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "SummitSupplyShop", "shop.sss"), "SSS1\nITEM 7|3|Marshmallow\nITEM 99|5|Ghost\n");
+            string dir = DirWithShop("ITEM 7|3|Marshmallow\nITEM 99|5|Ghost\n");
             using Game host = Game.StartIn(dir, "--host " + port + " --name Hosty",
                 new[] { "wait 2", "key LeftAlt+B", "wait 0.1" }.Concat(GiveAll(40)).Concat(new[] { "wait 5", "quit" }).ToArray());
             host.WaitFor("> wait 2");
@@ -184,12 +199,14 @@ namespace Tests
         public void HostRefusesBuyAndCheckoutWithoutCoinsListingOrWallet()
         {
             int port = Game.FreePort();
-            using Game host = Game.Start("--host " + port + " --name Hosty", "wait 1.5", "key LeftAlt+B", "wait 0.1", "click Settings",
+            using Game host = Game.StartIn(DirWithShop("ITEM 7|3|Marshmallow\n" + Huge), "--host " + port + " --name Hosty", "wait 1.5", "key LeftAlt+B", "wait 0.1", "click Settings",
                 "click Auto wallets: on", "click Wallet", "click Groups & wallets", "click X 2", "wait 4", "quit");
             RoomPeer peer = JoinRaw(host, port);
             try
             {
-                // The joined player's automatic wallet holds 0 coins.
+                // The joined player's automatic wallet holds 0 coins. A cart of 2^32 coins in all,
+                // each line within int range, is refused without a word.
+                Send(peer, Checkout, new[] { 1, 2, 3 }, new[] { 1, 1, 1 });
                 Send(peer, Buy, 7);
                 Send(peer, Checkout, new[] { 7 }, new[] { 1 });
                 Send(peer, Buy, 99);

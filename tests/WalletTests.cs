@@ -126,6 +126,16 @@ namespace Tests
             Assert.Contains("[Player " + (15 + n) + " coins (you)]", wallet);
             Assert.Equal(new[] { "Found " + n + " coins in luggage", "Host added 15 coins" }, wallet.Skip(wallet.IndexOf("Purchases") + 1).Take(2));
             Assert.Contains("[● " + group + "]", second.Screen(2));
+
+            // A file that cannot be read at the start is not saved over.
+            string path = Path.Combine(first.Dir, "BepInEx", "SummitSupplyShop", "wallets.sss");
+            file = File.ReadAllText(path);
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                using Game locked = Game.StartIn(first.Dir, "", "wait 0.5", "luggage", "wait 0.6", "quit").Finish();
+                Assert.Contains("Failed to load wallets", locked.Output);
+            }
+            Assert.Equal(file, File.ReadAllText(path));
         }
     }
 }
