@@ -424,6 +424,9 @@ namespace Summit_Supply_Shop
             _hosted = false;
             _visible = false;
             _hasFrozenLook = false;
+            // Deactivating the menu below stops a frame swap midway, so its flag is cleared here
+            // or later rotations would be ignored for good.
+            _swapping = false;
             if (_pricePopup != null) _pricePopup.SetActive(false);
             if (_groupPopup != null) _groupPopup.SetActive(false);
             if (_storeSearch != null) _storeSearch.DeactivateInputField(false);

@@ -19,7 +19,9 @@ namespace Tests
             joey.End("wait 0.5", "phone", "key LeftAlt+B", "wait 0.7", "phone", "screen", "click Add 8",
                 "phone rotate", "wait 0.5", "phone", "screen", "click Cart 1", "click Checkout", "wait 0.5", "phone back", "phone back", "phone",
                 "phone shade Summit Shop", "wait 0.7", "click Settings", "click Always landscape (app): on", "phone close",
-                "phone open Summit Supply Shop", "screen", "wait 0.7", "phone", "key LeftAlt+B", "wait 0.1", "phone");
+                "phone open Summit Supply Shop", "screen", "wait 0.7", "phone",
+                "phone rotate", "phone close", "phone open Summit Supply Shop", "wait 0.7", "phone rotate", "wait 0.5", "click Store", "screen",
+                "key LeftAlt+B", "wait 0.1", "phone");
             joey.Finish();
             host.End();
             host.Finish();
@@ -49,6 +51,9 @@ namespace Tests
             // The splash covers the first frames of an opening.
             Assert.Contains("<splash-bg-tall.jpg>", joey.Screen(4));
             Assert.Contains("<splash-logo.jpg>", joey.Screen(4));
+            // Closed while a rotation was being relaid: rotating after the next open still relays it.
+            var reopened = joey.Screen(5);
+            Assert.Equal("[Add]", reopened[reopened.IndexOf("Marshmallow") + 2]);
             Assert.Equal("phone: phone hidden", joey.After("phone", 6)[0]);
             Assert.Contains("AlwaysOpenLandscape = False", joey.File("BepInEx", "config", "telvedex.Summit_Supply_Shop.cfg"));
         }
