@@ -318,23 +318,4 @@ namespace Summit_Supply_Shop
             }
         }
     }
-
-    internal sealed class PeerWalletView
-    {
-        public int Actor;
-        public string Name;
-        public string WalletId;
-        public string OwnerKey;
-        public int Balance;
-        public bool Bound;
-    }
-
-    internal sealed class MoneyAskView
-    {
-        public string Id;
-        public int FromActor;
-        public string FromName;
-        public int Amount;
-        public string Note;
-    }
 }
