@@ -451,7 +451,7 @@ namespace Summit_Supply_Shop
                     return;
                 }
                 ok = true;
-                WalletStore.Record(walletId, (byte)9, delta, "Host", string.Empty, string.Empty);
+                WalletStore.Record(walletId, LedgerEntry.Host, delta, "Host", string.Empty, string.Empty);
                 targetActor = ActorForWallet(walletId);
                 Instance.SendToast(targetActor, delta, "from the host");
             });
@@ -479,7 +479,7 @@ namespace Summit_Supply_Shop
                     {
                         continue;
                     }
-                    WalletStore.Record(w.Id, (byte)9, amount, "Host", "Give all", string.Empty);
+                    WalletStore.Record(w.Id, LedgerEntry.Host, amount, "Host", "Give all", string.Empty);
                     Instance.SendToast(ActorForWallet(w.Id), amount, "from the host");
                 }
             });
@@ -561,7 +561,7 @@ namespace Summit_Supply_Shop
                 {
                     return;
                 }
-                WalletStore.Record(wallet.Id, (byte)8, amount, string.Empty, "Luggage", string.Empty);
+                WalletStore.Record(wallet.Id, LedgerEntry.Luggage, amount, string.Empty, "Luggage", string.Empty);
                 Instance.SendLuggageToast(actor, amount);
                 paid = true;
             });
@@ -770,7 +770,7 @@ namespace Summit_Supply_Shop
             LocalBalance = 0;
 
             int actor = LocalActor();
-            string localWallet = null;
+            string localWalletId = null;
             if (PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom != null && PhotonNetwork.CurrentRoom.Players != null)
             {
                 foreach (KeyValuePair<int, Player> pair in PhotonNetwork.CurrentRoom.Players)
@@ -795,7 +795,7 @@ namespace Summit_Supply_Shop
                     {
                         HasWallet = w != null;
                         LocalBalance = view.Balance;
-                        localWallet = view.WalletId;
+                        localWalletId = view.WalletId;
                     }
                 }
             }
@@ -806,7 +806,7 @@ namespace Summit_Supply_Shop
                 Wallet w = WalletStore.FindInActiveGroup(key);
                 HasWallet = w != null;
                 LocalBalance = w == null ? 0 : w.Balance;
-                localWallet = w == null ? null : w.Id;
+                localWalletId = w == null ? null : w.Id;
                 Peers.Add(new PeerWalletView
                 {
                     Actor = actor,
@@ -817,7 +817,7 @@ namespace Summit_Supply_Shop
                     Bound = w != null
                 });
             }
-            LoadLocalHistory(localWallet);
+            LoadLocalHistory(localWalletId);
             Synced = true;
             RaiseState();
         }
@@ -1002,7 +1002,7 @@ namespace Summit_Supply_Shop
                     return;
                 }
                 string itemLabel = string.IsNullOrEmpty(listing.Name) ? ItemCatalog.GetName(id) : listing.Name;
-                WalletStore.Record(w.Id, (byte)1, listing.Price, string.Empty, string.Empty, itemLabel);
+                WalletStore.Record(w.Id, LedgerEntry.Buy, listing.Price, string.Empty, string.Empty, itemLabel);
             }
             finally
             {
@@ -1120,7 +1120,7 @@ namespace Summit_Supply_Shop
                         {
                             label = got + "x " + label;
                         }
-                        WalletStore.Record(w.Id, (byte)1, linePaid, string.Empty, string.Empty, label);
+                        WalletStore.Record(w.Id, LedgerEntry.Buy, linePaid, string.Empty, string.Empty, label);
                     }
                     int missed = q - got;
                     if (missed > 0)
@@ -1217,14 +1217,14 @@ namespace Summit_Supply_Shop
             BeginHostWork();
             try
             {
-                int fb, tb;
-                if (!WalletStore.TryTransfer(from.Id, to.Id, amount, out fb, out tb))
+                int fromBalance, toBalance;
+                if (!WalletStore.TryTransfer(from.Id, to.Id, amount, out fromBalance, out toBalance))
                 {
                     SendStatus(sender, "Not enough coins.");
                     return;
                 }
-                WalletStore.Record(from.Id, (byte)2, amount, toName, note, string.Empty);
-                WalletStore.Record(to.Id, (byte)3, amount, fromName, note, string.Empty);
+                WalletStore.Record(from.Id, LedgerEntry.Sent, amount, toName, note, string.Empty);
+                WalletStore.Record(to.Id, LedgerEntry.Received, amount, fromName, note, string.Empty);
             }
             finally
             {
@@ -1267,8 +1267,8 @@ namespace Summit_Supply_Shop
                 Note = note
             };
             _asks[ask.Id] = ask;
-            WalletStore.Record(from.Id, (byte)4, amount, WalletStore.DisplayName(FindPlayer(target)), note, string.Empty);
-            WalletStore.Record(to.Id, (byte)5, amount, WalletStore.DisplayName(FindPlayer(sender)), note, string.Empty);
+            WalletStore.Record(from.Id, LedgerEntry.AskSent, amount, WalletStore.DisplayName(FindPlayer(target)), note, string.Empty);
+            WalletStore.Record(to.Id, LedgerEntry.AskReceived, amount, WalletStore.DisplayName(FindPlayer(sender)), note, string.Empty);
             object[] offer = new object[]
             {
                 Magic, Protocol, AskOffer, ask.Id, sender, WalletStore.DisplayName(FindPlayer(sender)), amount, note
@@ -1322,21 +1322,21 @@ namespace Summit_Supply_Shop
                 return;
             }
 
-            Wallet wFrom = WalletStore.GetBound(ask.ToActor);   // payer
-            Wallet wTo = WalletStore.GetBound(ask.FromActor);   // requester
+            Wallet payerWallet = WalletStore.GetBound(ask.ToActor);
+            Wallet requesterWallet = WalletStore.GetBound(ask.FromActor);
             string requesterName = WalletStore.DisplayName(FindPlayer(ask.FromActor));
             string payerName = WalletStore.DisplayName(FindPlayer(ask.ToActor));
             string note = ask.Note ?? string.Empty;
 
             if (!accept)
             {
-                if (wFrom != null) WalletStore.Record(wFrom.Id, (byte)7, ask.Amount, requesterName, note, string.Empty);
-                if (wTo != null) WalletStore.Record(wTo.Id, (byte)7, ask.Amount, payerName, note, string.Empty);
+                if (payerWallet != null) WalletStore.Record(payerWallet.Id, LedgerEntry.AskDenied, ask.Amount, requesterName, note, string.Empty);
+                if (requesterWallet != null) WalletStore.Record(requesterWallet.Id, LedgerEntry.AskDenied, ask.Amount, payerName, note, string.Empty);
                 SendStatus(ask.FromActor, "Request denied.");
                 PushHistory();
                 return;
             }
-            if (wFrom == null || wTo == null)
+            if (payerWallet == null || requesterWallet == null)
             {
                 SendStatus(ask.FromActor, "Request failed.");
                 return;
@@ -1345,15 +1345,15 @@ namespace Summit_Supply_Shop
             BeginHostWork();
             try
             {
-                int fb, tb;
-                if (!WalletStore.TryTransfer(wFrom.Id, wTo.Id, ask.Amount, out fb, out tb))
+                int payerBalance, requesterBalance;
+                if (!WalletStore.TryTransfer(payerWallet.Id, requesterWallet.Id, ask.Amount, out payerBalance, out requesterBalance))
                 {
                     SendStatus(ask.FromActor, "Request failed.");
                     SendStatus(ask.ToActor, "Not enough coins.");
                     return;
                 }
-                WalletStore.Record(wFrom.Id, (byte)6, ask.Amount, requesterName, note, string.Empty);
-                WalletStore.Record(wTo.Id, (byte)3, ask.Amount, payerName, note, string.Empty);
+                WalletStore.Record(payerWallet.Id, LedgerEntry.AskAccepted, ask.Amount, requesterName, note, string.Empty);
+                WalletStore.Record(requesterWallet.Id, LedgerEntry.Received, ask.Amount, payerName, note, string.Empty);
             }
             finally
             {
