@@ -11,7 +11,7 @@ namespace Summit_Supply_Shop
     internal static class ItemGrant
     {
         // actorNumber: the recipient's Photon actor number.
-        // itemId: the item database iD of the item to hand over.
+        // itemId: the shop id of the item to hand over.
         public static GrantResult GiveToActor(int actorNumber, ushort itemId)
         {
             try

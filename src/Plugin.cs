@@ -70,7 +70,7 @@ namespace Summit_Supply_Shop
             PhoneShopApp.TryRegister();
 
             // Only the host owns wallets, prices and presets. If no default preset loads, the
-            // catalog is loaded on its own and then seeded when still empty.
+            // shop file is loaded instead; then catalog items not listed yet are added.
             if (ShopNet.IsHost)
             {
                 WalletStore.EnsureLoaded();

@@ -75,7 +75,7 @@ namespace Summit_Supply_Shop
             SaveNow();
         }
 
-        /// <summary>First open with no saved file: list the common loot items.</summary>
+        /// <summary>Lists every catalog item not listed yet and not removed on purpose.</summary>
         public static void SeedFromCatalogIfEmpty()
         {
             EnsureLoaded();

@@ -791,8 +791,8 @@ namespace Summit_Supply_Shop
 
                 cardW = 96f + cardSz * 42f;
                 // Fixed card width on the desktop overlay, so the column count follows the view.
-                // Example: size step 1 gives 138 wide cards; 560 usable with gap 6 gives floor(566
-                // / 144) = 3 columns.
+                // Example: size step 1 gives 138 wide cards; 560 usable with gap 3 gives floor(563
+                // / 141) = 3 columns.
                 cols = Mathf.Max(1, Mathf.FloorToInt((usable + gap) / (cardW + gap)));
             }
 

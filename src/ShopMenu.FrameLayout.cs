@@ -847,8 +847,8 @@ namespace Summit_Supply_Shop
                 _statusLabel.gameObject.SetActive(false);
             }
 
-            // Build order sets the panel's vertical layout order: ask banner, tabs, pages, then
-            // popups and the overlay footer.
+            // Build order sets the panel's vertical layout order: ask banner, tabs, pages, then the
+            // overlay footer. The popups sit on the menu root after the panel, so they draw over it.
             BuildAskBanner();
             BuildTabs();
             BuildStorePage();

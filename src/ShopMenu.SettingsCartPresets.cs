@@ -132,8 +132,8 @@ namespace Summit_Supply_Shop
             {
                 Plugin.Instance.ShowPauseMenuButton.Value = !Plugin.GetShowPauseMenuButton();
             }
-            // Static so it can be a button callback; only the live menu instance holds the labels,
-            // so the redraw is skipped while no menu exists.
+            // Only the live menu instance holds the labels, so the redraw is skipped while no menu
+            // exists.
             if (_instance != null) _instance.RefreshOptsLabels();
         }
 
@@ -173,7 +173,7 @@ namespace Summit_Supply_Shop
         private int _adjust = 10;
         private string _note = string.Empty;
 
-        // Host-only section state (Groups / Wallets / Presets).
+        // Host-only preset state.
         private string _presetName = string.Empty;
 
         private void OpenGroupPopup()
@@ -237,8 +237,8 @@ namespace Summit_Supply_Shop
             _cart[id] = qty + 1;
             ShopNet.SetStatus("Added to cart.");
             // Every cart change bumps the revision so the drawn cart, compared against
-            // _drawnCartRevision, is known to be stale. The revision starts at -1, so the first
-            // draw always happens.
+            // _drawnCartRevision, is known to be stale. _drawnCartRevision starts at -1, so the
+            // first draw always happens.
             _cartRevision++;
             UpdateCartChrome();
         }

@@ -493,7 +493,8 @@ namespace Summit_Supply_Shop
             barLayout.childAlignment = TextAnchor.MiddleCenter;
             ShopUi.CreatePlainButton(bar.transform, "OK", ConfirmPrice, new Vector2(120f, 36f), 18f);
             ShopUi.CreatePlainButton(bar.transform, "Cancel", () => _pricePopup.SetActive(false), new Vector2(120f, 36f), 18f);
-            // Both popups start hidden. Only the open methods and their own buttons toggle them.
+            // Both popups start hidden. The open methods show them; their own buttons, Escape and
+            // Back hide them.
             _pricePopup.SetActive(false);
         }
 

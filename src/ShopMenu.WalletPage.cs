@@ -22,7 +22,7 @@ namespace Summit_Supply_Shop {
             }
 
             // In this builder the head, tails and mobile stacks are all children of the page, next
-            // to _walletHome. Line 150 then moves the head to the top.
+            // to _walletHome. The end of this method then moves the head to the top.
             _walletPage = Page("WalletPage");
             _walletHome = new GameObject("WalletHome", new Type[] { typeof(RectTransform) });
             _walletHome.transform.SetParent(_walletPage.transform, false);

@@ -719,7 +719,7 @@ namespace Summit_Supply_Shop
                 if (!ShopMenu.OwnsUi(selected)) return;
                 es.SetSelectedGameObject(null);
             }
-            catch { /* next tick */ }
+            catch { }
         }
 
         /// <summary>Re-assert the game's primary font on existing labels.</summary>
@@ -962,8 +962,8 @@ namespace Summit_Supply_Shop
                 }
             }
             catch { /* fall through */ }
-            // Recording the handle even on failure is what stops lines 829 and 830 from searching
-            // again in this scene.
+            // Recording the handle even on failure is what stops the two early returns above from
+            // searching again in this scene.
             _fontSearchDone = true;
             _cachedSceneHandle = sceneHandle;
             return _cachedFont;

@@ -42,7 +42,7 @@ namespace Summit_Supply_Shop
             }
         }
 
-        /// <summary>Persistent wallets only (no session wallets).</summary>
+        /// <summary>Wallets of every group, session wallets included; callers filter by GroupId.</summary>
         public static IReadOnlyList<Wallet> AllWallets
         {
             get
