@@ -67,21 +67,21 @@ namespace Summit_Supply_Shop
                 return IsReady;
 
             int added = 0;
-            for (int f = 0; f < found.Count; f++)
+            for (int i = 0; i < found.Count; i++)
             {
-                var i = found[f];
-                if (i == null) continue;
-                if (!_seenInstances.Add(i.GetInstanceID()))
+                var item = found[i];
+                if (item == null) continue;
+                if (!_seenInstances.Add(item.GetInstanceID()))
                     continue;
 
-                string prefabName = SafePrefabName(i);
-                ushort shopId = UniqueId(i.itemID, prefabName);
+                string prefabName = SafePrefabName(item);
+                ushort shopId = UniqueId(item.itemID, prefabName);
                 var entry = new CatalogItem
                 {
                     Id = shopId,
-                    Prefab = i,
+                    Prefab = item,
                     PrefabName = prefabName,
-                    DisplayName = SafeDisplayName(i),
+                    DisplayName = SafeDisplayName(item),
                 };
                 entry.ListName = entry.DisplayName;
                 _items.Add(entry);

@@ -210,9 +210,9 @@ namespace Summit_Supply_Shop
                 GameObject spawned = TryInstantiate("0_Items/" + prefabName, spot, Quaternion.identity);
                 if (spawned == null)
                     return false;
-                Item field = spawned.GetComponent<Item>();
-                if (field != null)
-                    field.Interact(character);
+                Item item = spawned.GetComponent<Item>();
+                if (item != null)
+                    item.Interact(character);
                 return true;
             }
             catch (System.Exception ex)
@@ -391,12 +391,12 @@ namespace Summit_Supply_Shop
         {
             try
             {
-                PhotonView player_view = GetPlayerView(player);
-                if (player_view == null)
+                PhotonView view = GetPlayerView(player);
+                if (view == null)
                     return;
                 InventorySyncData data = new InventorySyncData(player.itemSlots, player.backpackSlot, player.tempFullSlot);
                 // Others only, because the host already holds this inventory state locally.
-                player_view.RPC("SyncInventoryRPC", RpcTarget.Others,
+                view.RPC("SyncInventoryRPC", RpcTarget.Others,
                     new object[] { IBinarySerializable.ToManagedArray(data), false });
             }
             catch (System.Exception ex)

@@ -290,7 +290,7 @@ namespace Summit_Supply_Shop
             }
         }
 
-        internal static bool PhoneReady()
+        internal static bool PhoneLoaded()
         {
             return PhonePresent();
         }

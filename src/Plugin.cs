@@ -76,7 +76,7 @@ namespace Summit_Supply_Shop
                 WalletStore.EnsureLoaded();
                 if (!ShopPresetStore.TryLoadDefault())
                     ShopCatalog.EnsureLoaded();
-                ShopCatalog.SeedFromCatalogIfEmpty();
+                ShopCatalog.SeedFromCatalog();
             }
 
             _harmony = new Harmony(PluginGuid);
@@ -140,7 +140,7 @@ namespace Summit_Supply_Shop
             CoinToast.Clear();
             LuggageCoins.ClearSceneState();
             if (ShopNet.IsHost)
-                ShopCatalog.SeedFromCatalogIfEmpty();
+                ShopCatalog.SeedFromCatalog();
         }
 
         /// <summary>

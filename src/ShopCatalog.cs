@@ -20,7 +20,7 @@ namespace Summit_Supply_Shop
     internal static class ShopCatalog
     {
         private static readonly Dictionary<ushort, ShopListing> ById = new Dictionary<ushort, ShopListing>();
-        private static readonly List<ShopListing> List = new List<ShopListing>();
+        private static readonly List<ShopListing> Listings = new List<ShopListing>();
         /// <summary>
         /// Ids the user removed on purpose, kept so FillMissingFromCatalog does not add them back.
         /// </summary>
@@ -39,7 +39,7 @@ namespace Summit_Supply_Shop
 
         public static IReadOnlyList<ShopListing> Items
         {
-            get { EnsureLoaded(); return List; }
+            get { EnsureLoaded(); return Listings; }
         }
 
         public static bool Contains(ushort id)
@@ -76,7 +76,7 @@ namespace Summit_Supply_Shop
         }
 
         /// <summary>Lists every catalog item not listed yet and not removed on purpose.</summary>
-        public static void SeedFromCatalogIfEmpty()
+        public static void SeedFromCatalog()
         {
             EnsureLoaded();
             FillMissingFromCatalog();
@@ -134,7 +134,7 @@ namespace Summit_Supply_Shop
             {
                 var listing = new ShopListing { Id = id, Price = price, Name = string.IsNullOrEmpty(name) ? ItemCatalog.GetName(id) : name };
                 ById[id] = listing;
-                List.Add(listing);
+                Listings.Add(listing);
             }
 
             if (notify)
@@ -154,7 +154,7 @@ namespace Summit_Supply_Shop
             if (!ById.TryGetValue(id, out found))
                 return false;
             ById.Remove(id);
-            List.Remove(found);
+            Listings.Remove(found);
             Skipped.Add(id);
             ScheduleSave();
             if (Changed != null)
@@ -181,7 +181,7 @@ namespace Summit_Supply_Shop
             _remote = true;
             _loaded = true;
             ById.Clear();
-            List.Clear();
+            Listings.Clear();
             Skipped.Clear();
             if (ids == null)
             {
@@ -208,15 +208,15 @@ namespace Summit_Supply_Shop
             EnsureLoaded();
             // The three arrays are parallel, with entry i of each describing the same listing in
             // list order. ReplaceFromNetwork reads them the same way.
-            int n = List.Count;
+            int n = Listings.Count;
             ids = new int[n];
             prices = new int[n];
             names = new string[n];
             for (int i = 0; i < n; i++)
             {
-                ids[i] = List[i].Id;
-                prices[i] = List[i].Price;
-                names[i] = List[i].Name ?? string.Empty;
+                ids[i] = Listings[i].Id;
+                prices[i] = Listings[i].Price;
+                names[i] = Listings[i].Name ?? string.Empty;
             }
         }
 
@@ -239,11 +239,11 @@ namespace Summit_Supply_Shop
             string dir = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(dir))
                 Directory.CreateDirectory(dir);
-            var sb = new StringBuilder(256 + List.Count * 32 + Skipped.Count * 12);
+            var sb = new StringBuilder(256 + Listings.Count * 32 + Skipped.Count * 12);
             sb.AppendLine("SSS1");
-            for (int i = 0; i < List.Count; i++)
+            for (int i = 0; i < Listings.Count; i++)
             {
-                var listing = List[i];
+                var listing = Listings[i];
                 sb.Append("ITEM ").Append(listing.Id.ToString(CultureInfo.InvariantCulture))
                     .Append('|').Append(listing.Price.ToString(CultureInfo.InvariantCulture))
                     .Append('|').Append((listing.Name ?? string.Empty).Replace("|", "/"))
@@ -266,7 +266,7 @@ namespace Summit_Supply_Shop
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
                 return false;
             ById.Clear();
-            List.Clear();
+            Listings.Clear();
             Skipped.Clear();
             _loaded = true;
             LoadFromPath(path);
@@ -275,7 +275,7 @@ namespace Summit_Supply_Shop
                 Changed();
             // False also when the file held no usable ITEM or SKIP lines. The lists are cleared
             // even in that case.
-            return List.Count > 0 || Skipped.Count > 0;
+            return Listings.Count > 0 || Skipped.Count > 0;
         }
 
         public static void SaveNow()

@@ -348,7 +348,7 @@ namespace Summit_Supply_Shop
 
             if (_optsLandRow != null)
             {
-                _optsLandRow.SetActive(PhoneShopApp.PhoneReady());
+                _optsLandRow.SetActive(PhoneShopApp.PhoneLoaded());
             }
 
             WalletGroup grp = WalletStore.ActiveGroup;

@@ -19,23 +19,23 @@ namespace Summit_Supply_Shop
             }
             // The hosted, not wide case moves the side column into a sheet opened from the dock,
             // so only the items column stays in the body row.
-            bool landscapeHost = hosted && !wide;
+            bool tallHost = hosted && !wide;
             if (_storeDock != null)
             {
-                _storeDock.SetActive(landscapeHost);
+                _storeDock.SetActive(tallHost);
             }
-            // The sheet only exists in the landscape-host layout. Closing it here keeps it from
+            // The sheet only exists in the tall-host layout. Closing it here keeps it from
             // staying open after a switch to a layout that shows the side column inline.
-            if (!landscapeHost)
+            if (!tallHost)
             {
                 CloseStoreSheet();
             }
 
             // The items column is reparented first in every layout, so the return inside the
-            // landscape-host branch still leaves it in the body.
+            // tall-host branch still leaves it in the body.
             _storeItemsCol.transform.SetParent(_storeBody.transform, false);
 
-            if (landscapeHost)
+            if (tallHost)
             {
                 PlaceStoreSideInSheet();
                 ShopUi.SetRowAxis(_storeBody, false, 4f);
@@ -49,7 +49,7 @@ namespace Summit_Supply_Shop
                 return;
             }
 
-            // The side column may have been moved into the sheet by an earlier landscape-host
+            // The side column may have been moved into the sheet by an earlier tall-host
             // pass, so it is parented back into the body and reactivated here.
             _storeSideCol.transform.SetParent(_storeBody.transform, false);
             _storeSideCol.SetActive(true);
@@ -345,7 +345,7 @@ namespace Summit_Supply_Shop
             bool portraitFit = _phoneWide || (frameH > 8f && frameH < 520f);
             // Tall phones always use compact sizes. Wide phones only do so when the frame is
             // narrower than 520px.
-            bool compactSigns = !_phoneWide || (frameW > 8f && frameW < 520f);
+            bool compactSizes = !_phoneWide || (frameW > 8f && frameW < 520f);
 
             if (_panel != null)
             {
@@ -369,7 +369,7 @@ namespace Summit_Supply_Shop
             float tabMin = _phoneWide ? 28f : 16f;
             float tabFont = _phoneWide ? 13f : 11f;
             SqueezeTabRow(_tabs, tabMin, tabH, tabFont);
-            int pad = (portraitFit || compactSigns) ? 3 : 4;
+            int pad = (portraitFit || compactSizes) ? 3 : 4;
             float gap = portraitFit ? 3f : 4f;
             ShopUi.SetLayoutPad(_storeItemsCol, pad, gap);
             ShopUi.SetLayoutPad(_storeSideCol, pad, gap);
@@ -414,7 +414,7 @@ namespace Summit_Supply_Shop
             {
                 ShopUi.ShareChildren(_presetRow, 36f, portraitFit ? 26f : 30f);
             }
-            // Dock sizes are only applied while it is shown, which happens in the landscape-host
+            // Dock sizes are only applied while it is shown, which happens in the tall-host
             // layout.
             if (_storeDock != null && _storeDock.activeSelf)
             {
@@ -685,7 +685,7 @@ namespace Summit_Supply_Shop
         }
 
         // Drops widget references but keeps cart, catalog, phone attach state.
-        private void TearDownUi(bool keepHost = true)
+        private void TearDownUi(bool keepHostTools = true)
         {
             if (_panel != null)
             {
@@ -704,7 +704,7 @@ namespace Summit_Supply_Shop
             _fontsApplied = false;
             _frameKind = ShopFrame.None;
             // A UI-only rebuild keeps the host tools page open across the rebuild.
-            if (!keepHost)
+            if (!keepHostTools)
             {
                 _hostToolsOpen = false;
             }

@@ -398,10 +398,10 @@ namespace Summit_Supply_Shop
             }
 
             int total = CartTotal();
-            var local = ShopNet.HasWallet ? ShopNet.LocalBalance : 0;
+            var localBalance = ShopNet.HasWallet ? ShopNet.LocalBalance : 0;
             // Checkout needs a non-empty cart, a wallet and enough coins. The same rule is checked
             // again in CheckoutCart because the button state can be stale.
-            bool canCheckout = _cart.Count > 0 && ShopNet.HasWallet && local >= total;
+            bool canCheckout = _cart.Count > 0 && ShopNet.HasWallet && localBalance >= total;
 
             if (_cartTotalLabel != null)
             {
@@ -418,8 +418,8 @@ namespace Summit_Supply_Shop
                 else if (!canCheckout)
                 {
                     _cartTotalLabel.text = compact
-                        ? "Need " + (total - local).ToString(CultureInfo.InvariantCulture)
-                        : "Total: " + total.ToString(CultureInfo.InvariantCulture) + "  ·  need " + (total - local).ToString(CultureInfo.InvariantCulture) + " more";
+                        ? "Need " + (total - localBalance).ToString(CultureInfo.InvariantCulture)
+                        : "Total: " + total.ToString(CultureInfo.InvariantCulture) + "  ·  need " + (total - localBalance).ToString(CultureInfo.InvariantCulture) + " more";
                 }
                 else
                 {

@@ -170,10 +170,10 @@ namespace Summit_Supply_Shop
                 _storeFilter = s ?? string.Empty;
                 FilterStore();
             });
-            var editBtnT = ShopUi.CreatePlainButton(tools.transform,
+            var editBtn = ShopUi.CreatePlainButton(tools.transform,
                 "Edit", ToggleEdit, new Vector2(52f, 24f), 12f);
-            _editButton = editBtnT.gameObject;
-            _editLabel = editBtnT.GetComponentInChildren<TextMeshProUGUI>(true);
+            _editButton = editBtn.gameObject;
+            _editLabel = editBtn.GetComponentInChildren<TextMeshProUGUI>(true);
             _sizeLabel = ShopUi.CreateLabel(tools.transform, "Zoom", "Zoom", 12f, FontStyles.Normal, TextAlignmentOptions.Center);
             ShopUi.MakeNonCollapsing(_sizeLabel.gameObject, 22f, 36f);
             _zoomMinus = ShopUi.CreatePlainButton(tools.transform, "–", () => NudgeCardSize(-1), new Vector2(22f, 22f), 13f).gameObject;

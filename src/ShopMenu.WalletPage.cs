@@ -202,20 +202,20 @@ namespace Summit_Supply_Shop {
 
             BuildWalletHead(_walletPage.transform, new Vector2(180f, 32f));
 
-            // The scroll view's content is md. Every wallet section below is stacked into it in
+            // Every wallet section below is stacked into the scroll view's content, walletContent, in
             // the order it is created.
-            _walletHome = ShopUi.CreateScrollView(_walletPage.transform, out RectTransform md).gameObject;
+            _walletHome = ShopUi.CreateScrollView(_walletPage.transform, out RectTransform walletContent).gameObject;
             ShopUi.FlexFill(_walletHome, 80f);
-            ShopUi.AddVerticalLayout(md.gameObject, 8f, new RectOffset(6, 6, 6, 6));
-            md.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+            ShopUi.AddVerticalLayout(walletContent.gameObject, 8f, new RectOffset(6, 6, 6, 6));
+            walletContent.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
-            _sendHint = ShopUi.CreateLabel(md, "Hint", "Pick someone below to send or request coins.", 14f, FontStyles.Normal, TextAlignmentOptions.Center);
+            _sendHint = ShopUi.CreateLabel(walletContent, "Hint", "Pick someone below to send or request coins.", 14f, FontStyles.Normal, TextAlignmentOptions.Center);
             _sendHint.color = ShopUi.CreamDim;
             ShopUi.MakeNonCollapsing(_sendHint.gameObject, 32f);
             _sendHint.enableWordWrapping = true;
 
             _sendPanel = new GameObject("SendPanel", new Type[] { typeof(RectTransform) });
-            _sendPanel.transform.SetParent(md, false);
+            _sendPanel.transform.SetParent(walletContent, false);
             ShopUi.AddVerticalLayout(_sendPanel, 6f, new RectOffset(0, 0, 0, 0));
             _selectedNameLabel = ShopUi.CreateLabel(_sendPanel.transform, "Who", "To: ", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
             ShopUi.MakeNonCollapsing(_selectedNameLabel.gameObject, 22f);
@@ -241,29 +241,29 @@ namespace Summit_Supply_Shop {
             _requestButton = ShopUi.CreatePlainButton(actions.transform, "Request", delegate { AskCoins(_selectedActor); }, new Vector2(110f, 32f), 18f);
             _sendPanel.SetActive(false);
 
-            TextMeshProUGUI ctitle = ShopUi.CreateLabel(md, "CTitle", "People", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
+            TextMeshProUGUI ctitle = ShopUi.CreateLabel(walletContent, "CTitle", "People", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
             ctitle.color = ShopUi.CreamDim;
             ShopUi.PinTitle(ctitle, 22f);
-            ScrollRect contactsScroll = ShopUi.CreateScrollView(md, out _contactsContent);
+            ScrollRect contactsScroll = ShopUi.CreateScrollView(walletContent, out _contactsContent);
             // Each inner list gets a fixed height so it scrolls on its own. Without a fixed
             // height, a list inside the outer scroll view would grow with its entries.
             ShopUi.SetFixedHeight(contactsScroll.gameObject, 160f);
             ShopUi.AddVerticalLayout(_contactsContent.gameObject, 4f, new RectOffset(2, 2, 2, 2));
             _contactsContent.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
-            TextMeshProUGUI act = ShopUi.CreateLabel(md, "Act", "Send & request", 16f, FontStyles.Normal, TextAlignmentOptions.Left);
+            TextMeshProUGUI act = ShopUi.CreateLabel(walletContent, "Act", "Send & request", 16f, FontStyles.Normal, TextAlignmentOptions.Left);
             act.color = ShopUi.CreamDim;
             ShopUi.PinTitle(act, 20f);
-            ScrollRect moneyScroll = ShopUi.CreateScrollView(md, out _moneyHistoryContent);
+            ScrollRect moneyScroll = ShopUi.CreateScrollView(walletContent, out _moneyHistoryContent);
             ShopUi.SetFixedHeight(moneyScroll.gameObject, 140f);
             ShopUi.AddVerticalLayout(_moneyHistoryContent.gameObject, 4f, new RectOffset(2, 2, 2, 2));
             _moneyHistoryContent.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
             _moneyLines.Attach(_moneyHistoryContent);
 
-            TextMeshProUGUI purchaseTitle = ShopUi.CreateLabel(md, "PTitle", "Purchases", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
+            TextMeshProUGUI purchaseTitle = ShopUi.CreateLabel(walletContent, "PTitle", "Purchases", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
             purchaseTitle.color = ShopUi.CreamDim;
             ShopUi.PinTitle(purchaseTitle, 22f);
-            ScrollRect purchaseScroll = ShopUi.CreateScrollView(md, out _purchaseHistoryContent);
+            ScrollRect purchaseScroll = ShopUi.CreateScrollView(walletContent, out _purchaseHistoryContent);
             ShopUi.SetFixedHeight(purchaseScroll.gameObject, 140f);
             ShopUi.AddVerticalLayout(_purchaseHistoryContent.gameObject, 4f, new RectOffset(2, 2, 2, 2));
             _purchaseHistoryContent.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
@@ -276,42 +276,42 @@ namespace Summit_Supply_Shop {
 
             // The host tools get their own scroll view, so the host sections scroll separately
             // from the wallet sections.
-            ScrollRect hostScroll = ShopUi.CreateScrollView(_hostToolsPage.transform, out RectTransform hb);
+            ScrollRect hostScroll = ShopUi.CreateScrollView(_hostToolsPage.transform, out RectTransform hostContent);
             ShopUi.FlexFill(hostScroll.gameObject, 80f);
-            ShopUi.AddVerticalLayout(hb.gameObject, 8f, new RectOffset(6, 6, 6, 6));
-            hb.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+            ShopUi.AddVerticalLayout(hostContent.gameObject, 8f, new RectOffset(6, 6, 6, 6));
+            hostContent.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
             // _hostBody is the whole host scroll view here, so PackHostMobile and UnpackHostMobile
             // would show and hide the entire scroll.
             _hostBody = hostScroll.gameObject;
 
-            TextMeshProUGUI gTitle = ShopUi.CreateLabel(hb, "GTitle", "Groups", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
+            TextMeshProUGUI gTitle = ShopUi.CreateLabel(hostContent, "GTitle", "Groups", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
             gTitle.color = ShopUi.CreamDim;
             ShopUi.PinTitle(gTitle, 22f);
-            ShopUi.CreatePlainButton(hb, "Create group", OpenGroupPopup, new Vector2(180f, 32f), 18f);
-            ScrollRect groupsScroll = ShopUi.CreateScrollView(hb, out _hostGroupsContent);
+            ShopUi.CreatePlainButton(hostContent, "Create group", OpenGroupPopup, new Vector2(180f, 32f), 18f);
+            ScrollRect groupsScroll = ShopUi.CreateScrollView(hostContent, out _hostGroupsContent);
             ShopUi.SetFixedHeight(groupsScroll.gameObject, 140f);
             ShopUi.AddVerticalLayout(_hostGroupsContent.gameObject, 4f, new RectOffset(2, 2, 2, 2));
             _hostGroupsContent.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
-            TextMeshProUGUI wTitle = ShopUi.CreateLabel(hb, "WTitle", "Wallets", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
+            TextMeshProUGUI wTitle = ShopUi.CreateLabel(hostContent, "WTitle", "Wallets", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
             wTitle.color = ShopUi.CreamDim;
             ShopUi.PinTitle(wTitle, 22f);
             GameObject adjRow = new GameObject("Amt", new Type[] { typeof(RectTransform) });
-            adjRow.transform.SetParent(hb, false);
+            adjRow.transform.SetParent(hostContent, false);
             ShopUi.MakeNonCollapsing(adjRow, 36f);
             ShopUi.AddHorizontalLayout(adjRow, 6f).childAlignment = TextAnchor.MiddleCenter;
             ShopUi.CreateLabel(adjRow.transform, "AmtLbl", "Amount", 14f, FontStyles.Normal, TextAlignmentOptions.Left);
             ShopUi.CreateIntField(adjRow.transform, "10", delegate(string s) { int.TryParse(s, out _adjust); }, 70f);
             ShopUi.CreatePlainButton(adjRow.transform, "Give all", delegate { ShopNet.HostGiveAll(_adjust); }, new Vector2(90f, 30f), 14f);
-            ScrollRect walletsScroll = ShopUi.CreateScrollView(hb, out _hostWalletsContent);
+            ScrollRect walletsScroll = ShopUi.CreateScrollView(hostContent, out _hostWalletsContent);
             ShopUi.SetFixedHeight(walletsScroll.gameObject, 160f);
             ShopUi.AddVerticalLayout(_hostWalletsContent.gameObject, 4f, new RectOffset(2, 2, 2, 2));
             _hostWalletsContent.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
-            TextMeshProUGUI lTitle = ShopUi.CreateLabel(hb, "LTitle", "Lobby", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
+            TextMeshProUGUI lTitle = ShopUi.CreateLabel(hostContent, "LTitle", "Lobby", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
             lTitle.color = ShopUi.CreamDim;
             ShopUi.PinTitle(lTitle, 22f);
-            ScrollRect lobbyScroll = ShopUi.CreateScrollView(hb, out _hostLobbyContent);
+            ScrollRect lobbyScroll = ShopUi.CreateScrollView(hostContent, out _hostLobbyContent);
             ShopUi.SetFixedHeight(lobbyScroll.gameObject, 140f);
             ShopUi.AddVerticalLayout(_hostLobbyContent.gameObject, 4f, new RectOffset(2, 2, 2, 2));
             _hostLobbyContent.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;

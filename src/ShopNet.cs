@@ -127,7 +127,7 @@ namespace Summit_Supply_Shop
             {
                 WalletStore.EnsureLoaded();
                 ShopCatalog.EnsureLoaded();
-                ShopCatalog.SeedFromCatalogIfEmpty();
+                ShopCatalog.SeedFromCatalog();
                 Instance._hostCatalogDirty = true;
                 Instance._hostDirty = true;
             });
@@ -263,7 +263,7 @@ namespace Summit_Supply_Shop
                 {
                     WalletStore.EnsureLoaded();
                     ShopCatalog.EnsureLoaded();
-                    ShopCatalog.SeedFromCatalogIfEmpty();
+                    ShopCatalog.SeedFromCatalog();
                     AutoBindRoom();
                     _hostCatalogDirty = true;
                     _hostDirty = true;

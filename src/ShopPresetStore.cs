@@ -299,8 +299,8 @@ namespace Summit_Supply_Shop
             {
                 // Presets live beside the plugin's own DLL; BepInEx's plugin path is the fallback
                 // when the assembly location is empty.
-                string asm = typeof(Plugin).Assembly.Location;
-                string pluginDir = string.IsNullOrEmpty(asm) ? null : Path.GetDirectoryName(asm);
+                string assemblyPath = typeof(Plugin).Assembly.Location;
+                string pluginDir = string.IsNullOrEmpty(assemblyPath) ? null : Path.GetDirectoryName(assemblyPath);
                 if (string.IsNullOrEmpty(pluginDir))
                 {
                     pluginDir = Paths.PluginPath;

@@ -285,8 +285,8 @@ namespace Summit_Supply_Shop
                 if (go == null || scroll == null) return;
                 // Reuses an existing relay, so binding twice only retargets it to the newer
                 // ScrollRect.
-                var rl = go.GetComponent<FlickRelay>() ?? go.AddComponent<FlickRelay>();
-                rl._scroll = scroll;
+                var relay = go.GetComponent<FlickRelay>() ?? go.AddComponent<FlickRelay>();
+                relay._scroll = scroll;
             }
             public void OnInitializePotentialDrag(PointerEventData eventData) { if (_scroll != null) _scroll.OnInitializePotentialDrag(eventData); }
             public void OnBeginDrag(PointerEventData eventData) { if (_scroll != null) _scroll.OnBeginDrag(eventData); }
