@@ -188,8 +188,8 @@ namespace Summit_Supply_Shop
                 // field.
                 for (int p = 12; p + 8 < bytes.Length; p++)
                 {
-                    if (bytes[p] == (byte)'d' && bytes[p + 1] == (byte)'a'
-                        && bytes[p + 2] == (byte)'t' && bytes[p + 3] == (byte)'a')
+                    if (bytes[p] == 'd' && bytes[p + 1] == 'a'
+                        && bytes[p + 2] == 't' && bytes[p + 3] == 'a')
                     {
                         dataPos = p + 8;
                         break;

@@ -18,7 +18,7 @@ namespace Summit_Supply_Shop
         /// Gold colour for coin amounts; plain messages use the off-white below.
         /// </summary>
         private static readonly Color Coin = new Color(1.00f, 0.86f, 0.45f, 1f);
-        private static readonly Color Plain = new Color(0.95f, 0.93f, 0.88f, 1f);
+        private static readonly Color Plain = ShopUi.Cream;
 
         private static GameObject _canvasObject;
         private static ToastLine[] _lines;

@@ -353,9 +353,8 @@ namespace Summit_Supply_Shop
         {
             try
             {
-                // photonView is declared on MonoBehaviourPun, not Character, hence the named cast.
-                if (character != null && ((MonoBehaviourPun)character).photonView != null && ((MonoBehaviourPun)character).photonView.Owner != null)
-                    return ((MonoBehaviourPun)character).photonView.Owner.ActorNumber;
+                if (character != null && character.photonView != null && character.photonView.Owner != null)
+                    return character.photonView.Owner.ActorNumber;
             }
             catch { }
             // Photon actor numbers start at 1, so 0 here never matches a real actor.

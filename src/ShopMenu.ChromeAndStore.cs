@@ -580,8 +580,7 @@ namespace Summit_Supply_Shop
             Image bg = root.GetComponent<Image>();
             bg.sprite = ShopUi.WhiteSprite();
             bg.color = ShopUi.ButtonColor;
-            VerticalLayoutGroup card = ShopUi.AddVerticalLayout(root, 1f, new RectOffset(4, 4, 4, 6));
-            card.childAlignment = TextAnchor.UpperCenter;
+            ShopUi.AddVerticalLayout(root, 1f, new RectOffset(4, 4, 4, 6)).childAlignment = TextAnchor.UpperCenter;
 
             GameObject iconGo = new GameObject("Icon", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
             iconGo.transform.SetParent(root.transform, false);
@@ -806,7 +805,7 @@ namespace Summit_Supply_Shop
             float nameH = Mathf.Lerp(12f, 20f, t);
             float priceH = Mathf.Lerp(10f, 16f, t);
             float addH = Mathf.Lerp(14f, 22f, t);
-            float btnH = _editing ? Mathf.Lerp(14f, 22f, t) : addH;
+            float btnH = addH;
             // Cell height is the sum of the card's stacked parts plus fixed room for padding and
             // spacing, so the grid cells fit the cards' vertical layout.
             float cellH = 6f + icon + nameH + priceH + btnH + 3f + 4f;

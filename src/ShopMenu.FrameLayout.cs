@@ -510,8 +510,7 @@ namespace Summit_Supply_Shop
                 for (int i = 0; i < _tabs.transform.childCount; i++)
                 {
                     Transform child = _tabs.transform.GetChild(i);
-                    float minW = 140f;
-                    ShopUi.RestoreChildSize(child.gameObject, minW, 38f, 0f);
+                    ShopUi.RestoreChildSize(child.gameObject, 140f, 38f, 0f);
                 }
             }
             if (_storeTools != null)

@@ -81,7 +81,7 @@ namespace Summit_Supply_Shop
             ShopUi.MakeNonCollapsing(_presetRow, 40f, 0f);
             ShopUi.AddHorizontalLayout(_presetRow, 6f);
             _presetField = ShopUi.CreateTextField(_presetRow.transform, "Preset name", 40);
-            _presetName = "default";
+            _presetName = ShopPresetStore.DefaultName;
             _presetField.text = _presetName;
             // Tracks every keystroke so Save, Load and Delete act on whatever is typed now; a null
             // value is stored as empty, and Delete treats empty as "open the picker".

@@ -400,17 +400,16 @@ namespace Summit_Supply_Shop
             {
                 Player player = players[i];
                 if (player == null) continue;
-                Player pick = player;
                 // The lookup is by owner key within the active group. It finds nothing, and is not
                 // used, while no group is selected.
-                Wallet wallet = WalletStore.FindInActiveGroup(WalletStore.OwnerKey(pick));
+                Wallet wallet = WalletStore.FindInActiveGroup(WalletStore.OwnerKey(player));
 
-                GameObject row = new GameObject("L_" + pick.ActorNumber.ToString(), typeof(RectTransform));
+                GameObject row = new GameObject("L_" + player.ActorNumber.ToString(), typeof(RectTransform));
                 row.transform.SetParent(_hostLobbyContent, false);
                 ShopUi.MakeNonCollapsing(row, 56f);
                 ShopUi.AddVerticalLayout(row, 2f, new RectOffset(0, 0, 0, 0));
 
-                ShopUi.MakeNonCollapsing(ShopUi.CreateLabel(row.transform, "N", WalletStore.DisplayName(pick),
+                ShopUi.MakeNonCollapsing(ShopUi.CreateLabel(row.transform, "N", WalletStore.DisplayName(player),
                     14f, FontStyles.Normal, TextAlignmentOptions.Center).gameObject, 20f);
 
                 // Each player row shows exactly one of these: a hint when no group is active, a
@@ -424,7 +423,7 @@ namespace Summit_Supply_Shop
                 }
                 else if (wallet != null)
                 {
-                    string me = pick.ActorNumber == ShopNet.LocalActorNumber() ? "  (you)" : string.Empty;
+                    string me = player.ActorNumber == ShopNet.LocalActorNumber() ? "  (you)" : string.Empty;
                     TextMeshProUGUI status = ShopUi.CreateLabel(row.transform, "In",
                         wallet.Balance.ToString(CultureInfo.InvariantCulture) + " coins · In group" + me,
                         12f, FontStyles.Normal, TextAlignmentOptions.Center);
@@ -434,7 +433,7 @@ namespace Summit_Supply_Shop
                 else
                 {
                     Button add = ShopUi.CreatePlainButton(row.transform, "Add to group",
-                        () => ShopNet.HostCreateWalletFor(pick), new Vector2(160f, 26f), 13f);
+                        () => ShopNet.HostCreateWalletFor(player), new Vector2(160f, 26f), 13f);
                     add.interactable = true;
                 }
             }
@@ -456,10 +455,9 @@ namespace Summit_Supply_Shop
                 // from here.
                 if (item == null || ShopCatalog.Contains(item.Id)) continue;
                 if (filter.Length > 0 && !Matches(item, filter)) continue;
-                CatalogItem pick = item;
-                ShopUi.CreatePlainButton(_addContent, pick.ListName, () =>
+                ShopUi.CreatePlainButton(_addContent, item.ListName, () =>
                 {
-                    ShopCatalog.Add(pick.Id, ShopCatalog.DefaultPriceFor(pick), pick.DisplayName, true);
+                    ShopCatalog.Add(item.Id, ShopCatalog.DefaultPriceFor(item), item.DisplayName, true);
                     // The picker closes and everything is refreshed, so the new item leaves the
                     // picker and appears in the shop.
                     _addOpen = false;

@@ -16,7 +16,7 @@ namespace Summit_Supply_Shop {
         /// three-column layout from also being built on the same page.
         /// </summary>
         private void BuildWalletPage() {
-            if (_frameKind == ShopMenu.ShopFrame.PhoneTall) {
+            if (_frameKind == ShopFrame.PhoneTall) {
                 BuildWalletPageTall();
                 return;
             }
@@ -24,7 +24,7 @@ namespace Summit_Supply_Shop {
             // In this builder the head, tails and mobile stacks are all children of the page, next
             // to _walletHome. The end of this method then moves the head to the top.
             _walletPage = Page("WalletPage");
-            _walletHome = new GameObject("WalletHome", new Type[] { typeof(RectTransform) });
+            _walletHome = new GameObject("WalletHome", typeof(RectTransform));
             _walletHome.transform.SetParent(_walletPage.transform, false);
             _walletHome.AddComponent<LayoutElement>().flexibleHeight = 1f;
             HorizontalLayoutGroup home = ShopUi.AddHorizontalLayout(_walletHome, 8f);
@@ -53,14 +53,14 @@ namespace Summit_Supply_Shop {
             ShopUi.MakeNonCollapsing(_sendHint.gameObject, 24f);
             _sendHint.enableWordWrapping = true;
 
-            _sendPanel = new GameObject("SendPanel", new Type[] { typeof(RectTransform) });
+            _sendPanel = new GameObject("SendPanel", typeof(RectTransform));
             _sendPanel.transform.SetParent(sendAndHistory.transform, false);
             ShopUi.AddVerticalLayout(_sendPanel, 6f, new RectOffset(0, 0, 0, 0));
             _selectedNameLabel = ShopUi.CreateLabel(_sendPanel.transform, "Who", "To: ", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
             ShopUi.MakeNonCollapsing(_selectedNameLabel.gameObject, 28f);
             ShopUi.FitBoxLabel(_selectedNameLabel, 8f, 16f);
 
-            GameObject inputRow = new GameObject("SendRow", new Type[] { typeof(RectTransform) });
+            GameObject inputRow = new GameObject("SendRow", typeof(RectTransform));
             inputRow.transform.SetParent(_sendPanel.transform, false);
             _walletSendRow = inputRow;
             ShopUi.MakeNonCollapsing(inputRow, 40f);
@@ -75,7 +75,7 @@ namespace Summit_Supply_Shop {
             // null.
             _noteField.onValueChanged.AddListener(delegate(string s) { _note = s ?? string.Empty; });
 
-            GameObject actions = new GameObject("Actions", new Type[] { typeof(RectTransform) });
+            GameObject actions = new GameObject("Actions", typeof(RectTransform));
             actions.transform.SetParent(_sendPanel.transform, false);
             ShopUi.MakeNonCollapsing(actions, 40f);
             ShopUi.AddHorizontalLayout(actions, 8f).childAlignment = TextAnchor.MiddleCenter;
@@ -109,12 +109,12 @@ namespace Summit_Supply_Shop {
             // columns into it instead of building a second copy.
             _walletMobile = BuildMobileStack(_walletPage.transform, out _walletMobileContent);
 
-            _hostToolsPage = new GameObject("HostTools", new Type[] { typeof(RectTransform) });
+            _hostToolsPage = new GameObject("HostTools", typeof(RectTransform));
             _hostToolsPage.transform.SetParent(_walletPage.transform, false);
             _hostToolsPage.AddComponent<LayoutElement>().flexibleHeight = 1f;
             ShopUi.AddVerticalLayout(_hostToolsPage, 8f, new RectOffset(0, 0, 0, 0));
 
-            GameObject hostBody = new GameObject("HostBody", new Type[] { typeof(RectTransform) });
+            GameObject hostBody = new GameObject("HostBody", typeof(RectTransform));
             hostBody.transform.SetParent(_hostToolsPage.transform, false);
             _hostBody = hostBody;
             hostBody.AddComponent<LayoutElement>().flexibleHeight = 1f;
@@ -139,7 +139,7 @@ namespace Summit_Supply_Shop {
             TextMeshProUGUI wTitle = ShopUi.CreateLabel(walletsCol.transform, "WTitle", "Wallets", 18f, FontStyles.Normal, TextAlignmentOptions.Center);
             wTitle.color = ShopUi.CreamDim;
             ShopUi.PinTitle(wTitle, 22f);
-            GameObject adjRow = new GameObject("Amt", new Type[] { typeof(RectTransform) });
+            GameObject adjRow = new GameObject("Amt", typeof(RectTransform));
             adjRow.transform.SetParent(walletsCol.transform, false);
             ShopUi.MakeNonCollapsing(adjRow, 36f);
             ShopUi.AddHorizontalLayout(adjRow, 6f).childAlignment = TextAnchor.MiddleCenter;
@@ -177,7 +177,7 @@ namespace Summit_Supply_Shop {
         /// Its height is the button height plus 4, for example 34 + 4 = 38 on wide frames.
         /// </summary>
         private void BuildWalletHead(Transform parent, Vector2 buttonSize) {
-            _walletHead = new GameObject("Head", new Type[] { typeof(RectTransform) });
+            _walletHead = new GameObject("Head", typeof(RectTransform));
             _walletHead.transform.SetParent(parent, false);
             ShopUi.MakeNonCollapsing(_walletHead, buttonSize.y + 4f);
             ShopUi.AddHorizontalLayout(_walletHead, 6f).childAlignment = TextAnchor.MiddleCenter;
@@ -214,14 +214,14 @@ namespace Summit_Supply_Shop {
             ShopUi.MakeNonCollapsing(_sendHint.gameObject, 32f);
             _sendHint.enableWordWrapping = true;
 
-            _sendPanel = new GameObject("SendPanel", new Type[] { typeof(RectTransform) });
+            _sendPanel = new GameObject("SendPanel", typeof(RectTransform));
             _sendPanel.transform.SetParent(walletContent, false);
             ShopUi.AddVerticalLayout(_sendPanel, 6f, new RectOffset(0, 0, 0, 0));
             _selectedNameLabel = ShopUi.CreateLabel(_sendPanel.transform, "Who", "To: ", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
             ShopUi.MakeNonCollapsing(_selectedNameLabel.gameObject, 22f);
             ShopUi.FitBoxLabel(_selectedNameLabel, 8f, 16f);
 
-            _walletSendRow = new GameObject("SendRow", new Type[] { typeof(RectTransform) });
+            _walletSendRow = new GameObject("SendRow", typeof(RectTransform));
             _walletSendRow.transform.SetParent(_sendPanel.transform, false);
             // The row stacks vertically here. Two 36-high fields and two 4-wide gaps use 80 of the
             // 96, which leaves 16 for the "Amount" label.
@@ -233,7 +233,7 @@ namespace Summit_Supply_Shop {
             ShopUi.MakeNonCollapsing(_noteField.gameObject, 36f);
             _noteField.onValueChanged.AddListener(delegate(string s) { _note = s ?? string.Empty; });
 
-            GameObject actions = new GameObject("Actions", new Type[] { typeof(RectTransform) });
+            GameObject actions = new GameObject("Actions", typeof(RectTransform));
             actions.transform.SetParent(_sendPanel.transform, false);
             ShopUi.MakeNonCollapsing(actions, 36f);
             ShopUi.AddHorizontalLayout(actions, 8f).childAlignment = TextAnchor.MiddleCenter;
@@ -269,7 +269,7 @@ namespace Summit_Supply_Shop {
             _purchaseHistoryContent.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
             _purchaseLines.Attach(_purchaseHistoryContent);
 
-            _hostToolsPage = new GameObject("HostTools", new Type[] { typeof(RectTransform) });
+            _hostToolsPage = new GameObject("HostTools", typeof(RectTransform));
             _hostToolsPage.transform.SetParent(_walletPage.transform, false);
             ShopUi.FlexFill(_hostToolsPage, 80f);
             ShopUi.AddVerticalLayout(_hostToolsPage, 6f, new RectOffset(0, 0, 0, 0));
@@ -296,7 +296,7 @@ namespace Summit_Supply_Shop {
             TextMeshProUGUI wTitle = ShopUi.CreateLabel(hostContent, "WTitle", "Wallets", 16f, FontStyles.Normal, TextAlignmentOptions.Center);
             wTitle.color = ShopUi.CreamDim;
             ShopUi.PinTitle(wTitle, 22f);
-            GameObject adjRow = new GameObject("Amt", new Type[] { typeof(RectTransform) });
+            GameObject adjRow = new GameObject("Amt", typeof(RectTransform));
             adjRow.transform.SetParent(hostContent, false);
             ShopUi.MakeNonCollapsing(adjRow, 36f);
             ShopUi.AddHorizontalLayout(adjRow, 6f).childAlignment = TextAnchor.MiddleCenter;
