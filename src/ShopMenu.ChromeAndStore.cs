@@ -805,10 +805,9 @@ namespace Summit_Supply_Shop
             float nameH = Mathf.Lerp(12f, 20f, t);
             float priceH = Mathf.Lerp(10f, 16f, t);
             float addH = Mathf.Lerp(14f, 22f, t);
-            float btnH = addH;
             // Cell height is the sum of the card's stacked parts plus fixed room for padding and
             // spacing, so the grid cells fit the cards' vertical layout.
-            float cellH = 6f + icon + nameH + priceH + btnH + 3f + 4f;
+            float cellH = 6f + icon + nameH + priceH + addH + 3f + 4f;
 
             _storeGrid.cellSize = new Vector2(cardW, cellH);
             _storeGrid.spacing = new Vector2(gap, gap);
